@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Installs what a new Debian machine lacks, builds WelbeVio and runs its tests under Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")"
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+command -v xvfb-run >/dev/null || need+=(xvfb xauth)
+if ((${#need[@]})); then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get update -q && apt-get install -y -q "${need[@]}"
+fi
+export MONO_IOMAP=all
+xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test WelbeVio.sln

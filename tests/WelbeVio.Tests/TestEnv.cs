@@ -1,0 +1,35 @@
+using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WelbeVio.Tests;
+
+/// <summary>Every test runs on its own temporary data folder; the user's folders stay untouched.</summary>
+static class TestEnv
+{
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        // ApplicationData (LocalDir) of this test process: a temporary folder.
+        var home = NewDir();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        Environment.SetEnvironmentVariable("HOME", home);
+    }
+
+    public static string NewDir()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "welbevio-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>A store in a fresh DirOverride folder.</summary>
+    public static SnippetStore Store()
+    {
+        SnippetStore.DirOverride = NewDir();
+        SnippetStore.ResetDirCache();
+        var store = new SnippetStore();
+        store.Load();
+        return store;
+    }
+}
