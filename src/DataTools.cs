@@ -445,7 +445,7 @@ public sealed class PickField : CardPanel
     private readonly TextBox? _edit;
     private readonly Label? _label, _arrow;
 
-    public PickField(bool editable)
+    public PickField(bool editable = false)
     {
         // Only the editable mode gets top padding, which lowers the borderless text box inside the
         // card. The label fills the height and centres itself.

@@ -11,6 +11,9 @@ namespace WelbeVio;
 /// </summary>
 public static class Fields
 {
+    /// <summary>A plain text box for a card (the card draws its border).</summary>
+    public static TextBox Box(string text) => new() { Text = text };
+
     /// <summary>Card enclosing a control, padded; a single-line field gets no bottom padding.</summary>
     public static CardPanel Wrap(Control c, bool singleLine = true)
     {

@@ -20,7 +20,7 @@ public sealed class PromptDialog : SkinForm
             AutoSize = false, BackColor = System.Drawing.Color.Transparent, ForeColor = Theme.TextColor };
         _box.Text = value;
         // Wrapped as a multiline field in a 40 px high frame.
-        var field = Fields.Wrap(_box, multiline: true);
+        var field = Fields.Wrap(_box, singleLine: false);
         field.Dock = DockStyle.None;
         field.SetBounds(18, 34, 364, 40);
 
