@@ -5,6 +5,8 @@ cd "$(dirname "$0")"
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
+command -v gcc >/dev/null || need+=(gcc)
+for dev in libx11-dev libxtst-dev; do dpkg -s "$dev" >/dev/null 2>&1 || need+=("$dev"); done
 if ((${#need[@]})); then
   export DEBIAN_FRONTEND=noninteractive
   apt-get update -q && apt-get install -y -q "${need[@]}"

@@ -24,6 +24,8 @@ public sealed class ComboCapture : Control
     private string _error;
 
     public string Hotkey { get; private set; } = "";
+    /// <summary>Backspace or Delete alone clears the combination; empty reads «(вимкнено)».</summary>
+    public bool AllowEmpty { get; set; }
     public event Action Changed;
 
     private readonly HashSet<uint> _mods = new();
@@ -208,6 +210,8 @@ public sealed class ComboCapture : Control
             return;
         }
 
+        if (AllowEmpty && vk is 0x08 or 0x2E && parts.Count == 0 && !left && !right) { Set(""); return; }
+
         // Утримувана кнопка миші стає частиною комбінації.
         if (left) parts.Add("MouseL");
         if (right) parts.Add("MouseR");
@@ -288,7 +292,7 @@ public sealed class ComboCapture : Control
         // While focused, the prompt or the last error is shown instead of the saved shortcut.
         if (Focused || Hotkey.Length == 0)
         {
-            string text = _error ?? (Focused ? Loc.T("Натисніть комбінацію…") : Loc.T("Клацніть тут і натисніть комбінацію"));
+            string text = _error ?? (Focused ? Loc.T("Натисніть комбінацію…") : AllowEmpty ? Loc.T("(вимкнено)") : Loc.T("Клацніть тут і натисніть комбінацію"));
             TextRenderer.DrawText(g, text, font, new Rectangle(14, 0, Width - 28, Height),
                 _error != null ? Color.FromArgb(235, 120, 120) : Theme.Dim,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);

@@ -8,6 +8,19 @@ namespace WelbeVio;
 /// </summary>
 static class Compat
 {
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since start-up, from the high-resolution timer (never wraps).</summary>
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+    }
+
+    extension(IntPtr)
+    {
+        public static nint Zero => IntPtr.Zero;
+
+        public static long operator &(IntPtr value, int mask) => (long)value & mask;
+    }
+
     extension(string s)
     {
         public string Replace(string oldValue, string? newValue, StringComparison comparison)

@@ -301,7 +301,7 @@ public sealed class ModernTree : TreeView
                     highlight: Highlight is { IsEmpty: false } q && q.Ranges(snippet.Abbreviation).Count > 0);
                 right = chip.Left - 6;
             }
-            if (snippet.Format != FormatKind.None)
+            if (snippet.Format != SnippetFormat.Text)
             {
                 string tag = snippet.Format.ToString().ToUpperInvariant();
                 var tagSize = TextRenderer.MeasureText(tag, _smallFont, Size.Empty, TextFormatFlags.NoPadding);

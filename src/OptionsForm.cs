@@ -43,9 +43,9 @@ public sealed class OptionsForm : SkinForm
     private readonly Label _bkInfo = new() { AutoSize = true, ForeColor = Theme.Dim, MaximumSize = new Size(470, 0), Margin = new Padding(0, 4, 0, 8) };
     private string _themeId;
     private readonly List<Panel> _themeCards = new();
-    private readonly HotkeyBox _hotkey = new();
-    private readonly HotkeyBox _lastKey = new() { AllowEmpty = true };
-    private readonly HotkeyBox _grammarKey = new() { AllowEmpty = true };
+    private readonly ComboCapture _hotkey = new();
+    private readonly ComboCapture _lastKey = new() { AllowEmpty = true };
+    private readonly ComboCapture _grammarKey = new() { AllowEmpty = true };
     private const int GrammarWidth = 430;
     /// <summary>
     /// The order must match the items added to _grammarLang in the constructor: auto, Ukrainian,

@@ -5,7 +5,7 @@ namespace WelbeVio;
 
 public sealed class PickerHotkeyForm : SkinForm
 {
-    private readonly HotkeyBox _box = new() { Width = 340 };
+    private readonly ComboCapture _box = new() { Width = 340 };
     public string Hotkey => _box.Hotkey;
 
     public PickerHotkeyForm(string current)

@@ -3,7 +3,7 @@ namespace WelbeVio;
 /// <summary>Вікно налаштувань: гаряча клавіша та перемикачі.</summary>
 public sealed class SettingsForm : Form
 {
-    readonly HotkeyBox _hotkey = new() { Width = 260, Margin = new Padding(0, 4, 0, 4) };
+    readonly ComboCapture _hotkey = new() { Width = 260, Margin = new Padding(0, 4, 0, 4) };
     /// <summary>
     /// A maximum width of 460 with height 0 makes the AutoSize text wrap at 460 px and grow in
     /// height.
