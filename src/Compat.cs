@@ -21,6 +21,12 @@ static class Compat
         public static long operator &(IntPtr value, int mask) => (long)value & mask;
     }
 
+    extension(HttpRequestException e)
+    {
+        /// <summary>The status that the program's own HTTP code recorded in Data["StatusCode"].</summary>
+        public System.Net.HttpStatusCode? StatusCode => e.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
+
     extension(string s)
     {
         public string Replace(string oldValue, string? newValue, StringComparison comparison)

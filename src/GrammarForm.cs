@@ -260,7 +260,7 @@ public sealed class GrammarForm : SkinForm
         catch (Exception ex)
         {
             Log.Write("Перевірка помилок не вдалася: " + ex.Message);
-            var overloaded = ex is HttpRequestException { StatusCode: HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable };
+            var overloaded = ex is HttpRequestException { StatusCode: (HttpStatusCode)429 or HttpStatusCode.ServiceUnavailable };
             _status.Text = overloaded
                 ? Loc.T("Сервіс зараз перевантажений. Натисніть «Перевірити ще раз» трохи згодом або перевірте іншим способом кнопкою нижче.") + "\n" + Short(ex.Message)
                 : (ex is HttpRequestException or TaskCanceledException)

@@ -7,73 +7,79 @@ public class BackupTests
     [Fact]
     public void FullZipBackupRestoresTemplatesSettingsAndFilesButKeepsBackupPlace()
     {
-        var store = TestEnv.Store();
-        var s = new Snippet { Name = "With file", Text = "see attached" };
-        store.Data.Snippets.Add(s);
-        store.Data.Folders.Add("Docs");
-        store.Data.Trash.Add(new Snippet { Name = "gone", Text = "x", DeletedAt = DateTime.Now });
-        var src = Path.Combine(TestEnv.NewDir(), "report.txt");
-        File.WriteAllText(src, "report");
-        Attachments.Add(s, src);
-        store.Data.Settings.ThemeId = "dark";
-        store.Data.Settings.AutoBackupFolder = "/backups/old";
-        var zip = Path.Combine(TestEnv.NewDir(), "b.zip");
-        BackupPackage.CreateBackup(zip, store.Data);
+        Ui.Run(() =>
+        {
+            var store = TestEnv.Store();
+            var s = new Snippet { Name = "With file", Text = "see attached" };
+            store.Data.Snippets.Add(s);
+            store.Data.Folders.Add("Docs");
+            store.Data.Trash.Add(new Snippet { Name = "gone", Text = "x", DeletedAt = DateTime.Now });
+            var src = Path.Combine(TestEnv.NewDir(), "report.txt");
+            File.WriteAllText(src, "report");
+            Attachments.Add(s, src);
+            store.Data.Settings.ThemeId = "dark";
+            store.Data.Settings.AutoBackupFolder = "/backups/old";
+            var zip = Path.Combine(TestEnv.NewDir(), "b.zip");
+            BackupPackage.CreateBackup(zip, store.Data);
 
-        // The data changes after the backup; the restore brings the copy back.
-        store.Data.Snippets.Clear();
-        store.Data.Folders.Clear();
-        store.Data.Settings.ThemeId = "classic";
-        store.Data.Settings.AutoBackupFolder = TestEnv.NewDir();
-        Directory.Delete(Path.Combine(SnippetStore.Dir, "files"), true);
-        var keptFolder = store.Data.Settings.AutoBackupFolder;
+            // The data changes after the backup; the restore brings the copy back.
+            store.Data.Snippets.Clear();
+            store.Data.Folders.Clear();
+            store.Data.Settings.ThemeId = "classic";
+            store.Data.Settings.AutoBackupFolder = TestEnv.NewDir();
+            Directory.Delete(Path.Combine(SnippetStore.Dir, "files"), true);
+            var keptFolder = store.Data.Settings.AutoBackupFolder;
 
-        object?[] args = { null, store, zip, false };
-        bool ok = false;
-        Ui.Answering(DialogResult.Yes, () => ok = (bool)typeof(DataTools)
-            .GetMethod("RestoreZip", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!);
+            object?[] args = { null, store, zip, false };
+            bool ok = false;
+            Ui.Answering(DialogResult.Yes, () => ok = (bool)typeof(DataTools)
+                .GetMethod("RestoreZip", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!);
 
-        Assert.True(ok);
-        Assert.True((bool)args[3]!);
-        var back = Assert.Single(store.Data.Snippets);
-        Assert.Equal(("With file", "report"), (back.Name, File.ReadAllText(Attachments.PathOf(back, "report.txt"))));
-        Assert.Equal(new[] { "Docs" }, store.Data.Folders);
-        Assert.Single(store.Data.Trash);
-        Assert.Equal(("dark", keptFolder), (store.Data.Settings.ThemeId, store.Data.Settings.AutoBackupFolder));
-        // The data before the restore was kept in a "before-restore" copy.
-        Assert.Single(Directory.GetFiles(keptFolder, "WelbeVio-before-restore-*.zip"));
+            Assert.True(ok);
+            Assert.True((bool)args[3]!);
+            var back = Assert.Single(store.Data.Snippets);
+            Assert.Equal(("With file", "report"), (back.Name, File.ReadAllText(Attachments.PathOf(back, "report.txt"))));
+            Assert.Equal(new[] { "Docs" }, store.Data.Folders);
+            Assert.Single(store.Data.Trash);
+            Assert.Equal(("dark", keptFolder), (store.Data.Settings.ThemeId, store.Data.Settings.AutoBackupFolder));
+            // The data before the restore was kept in a "before-restore" copy.
+            Assert.Single(Directory.GetFiles(keptFolder, "WelbeVio-before-restore-*.zip"));
+        });
     }
 
     [Fact]
     public void ExportZipIsRefusedByRestoreAndImportedWithFiles()
     {
-        var store = TestEnv.Store();
-        var s = new Snippet { Name = "F", Text = "t" };
-        store.Data.Snippets.Add(s);
-        var src = Path.Combine(TestEnv.NewDir(), "a.png");
-        File.WriteAllText(src, "png");
-        Attachments.Add(s, src);
-        var zip = Path.Combine(TestEnv.NewDir(), "e.zip");
-        BackupPackage.CreateExport(zip, store.Data.Snippets, store.Data.Settings.SnippetHotkeys);
+        Ui.Run(() =>
+        {
+            var store = TestEnv.Store();
+            var s = new Snippet { Name = "F", Text = "t" };
+            store.Data.Snippets.Add(s);
+            var src = Path.Combine(TestEnv.NewDir(), "a.png");
+            File.WriteAllText(src, "png");
+            Attachments.Add(s, src);
+            var zip = Path.Combine(TestEnv.NewDir(), "e.zip");
+            BackupPackage.CreateExport(zip, store.Data.Snippets, store.Data.Settings.SnippetHotkeys);
 
-        object?[] args = { null, store, zip, false };
-        var shown = Ui.Answering(DialogResult.OK, () => Assert.False((bool)typeof(DataTools)
-            .GetMethod("RestoreZip", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!));
-        Assert.Single(shown);
-        Assert.Single(store.Data.Snippets);
+            object?[] args = { null, store, zip, false };
+            var shown = Ui.Answering(DialogResult.OK, () => Assert.False((bool)typeof(DataTools)
+                .GetMethod("RestoreZip", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!));
+            Assert.Single(shown);
+            Assert.Single(store.Data.Snippets);
 
-        var other = TestEnv.Store();
-        var tmp = BackupPackage.NewTempDir();
-        BackupPackage.ExtractTo(zip, tmp);
-        var (full, snippets, hotkeys) = BackupPackage.ReadData(tmp);
-        Assert.Null(full);
-        var r = SnippetTransfer.Merge(other, snippets, hotkeys, (inc, local) => Attachments.Add(local, BackupPackage.FilesPath(tmp, inc, inc.Attachments[0])));
-        Assert.Equal(1, r.Added);
-        var added = other.Data.Snippets[0];
-        Assert.Equal("png", File.ReadAllText(Attachments.PathOf(added, Assert.Single(added.Attachments))));
+            var other = TestEnv.Store();
+            var tmp = BackupPackage.NewTempDir();
+            BackupPackage.ExtractTo(zip, tmp);
+            var (full, snippets, hotkeys) = BackupPackage.ReadData(tmp);
+            Assert.Null(full);
+            var r = SnippetTransfer.Merge(other, snippets, hotkeys, (inc, local) => Attachments.Add(local, BackupPackage.FilesPath(tmp, inc, inc.Attachments[0])));
+            Assert.Equal(1, r.Added);
+            var added = other.Data.Snippets[0];
+            Assert.Equal("png", File.ReadAllText(Attachments.PathOf(added, Assert.Single(added.Attachments))));
 
-        var empty = BackupPackage.NewTempDir();
-        Assert.Throws<InvalidDataException>(() => BackupPackage.ReadData(empty));
+            var empty = BackupPackage.NewTempDir();
+            Assert.Throws<InvalidDataException>(() => BackupPackage.ReadData(empty));
+        });
     }
 
     [Fact]

@@ -3,6 +3,43 @@ namespace WelbeVio.Tests;
 /// <summary>Answers the modal dialogs that the code under test opens, as a user would.</summary>
 static class Ui
 {
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Queue = new();
+
+    /// <summary>
+    /// Runs a test's UI work on the one thread that all UI tests share: under Mono,
+    /// WindowsFormsSynchronizationContext posts to the thread that first created it.
+    /// </summary>
+    public static void Run(Action act)
+    {
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Queue.Add(() =>
+        {
+            try
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                act();
+            }
+            catch (Exception ex) { error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
+    }
+
+    static Ui()
+    {
+        var t = new Thread(() => { foreach (var a in Queue.GetConsumingEnumerable()) a(); }) { IsBackground = true, Name = "UI tests" };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+    }
+
+    /// <summary>Pumps messages until the condition holds or about five seconds pass.</summary>
+    public static void Until(Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++) { Thread.Sleep(10); Application.DoEvents(); }
+    }
+
     /// <summary>Runs <paramref name="act"/>; each dialog that opens meanwhile is answered with the
     /// button whose DialogResult is <paramref name="answer"/>; returns the texts it showed.</summary>
     public static List<string> Answering(DialogResult answer, Action act)
