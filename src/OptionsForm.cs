@@ -768,7 +768,7 @@ public sealed class OptionsForm : SkinForm
         _language.Items.AddRange(new object[] { "Українська", "Русский", "English" });
         // Index order must match the items added just above and the mapping back to "ru"/"en"/"uk"
         // in Save(); any other language selects Ukrainian.
-        _language.SelectedIndex = Loc.IsRu ? 1 : Loc.Lang == "en" ? 2 : 0;
+        _language.SelectedIndex = Loc.IsRussian ? 1 : Loc.Lang == "en" ? 2 : 0;
         _checkUpdates.Checked = settings.CheckUpdates;
         _autoBackup.Checked = settings.AutoBackupEnabled;
         _bkDays.Value = Math.Clamp(settings.AutoBackupEveryDays, 1, 365);

@@ -38,6 +38,8 @@ int GetWindowTextLength(HWND h) { return 0; }
 int GetWindowTextLengthW(HWND h) { return 0; }
 int GetWindowText(HWND h, uint16_t *text, int max) { if (text && max > 0) text[0] = 0; return 0; }
 int GetWindowTextW(HWND h, uint16_t *text, int max) { return GetWindowText(h, text, max); }
+intptr_t SendMessage(HWND h, unsigned msg, intptr_t w, intptr_t l) { return 0; }
+intptr_t SendMessageW(HWND h, unsigned msg, intptr_t w, intptr_t l) { return 0; }
 HWND WindowFromPoint(int64_t point) { return 0; }
 HWND GetParent(HWND h) { return 0; }
 

@@ -39,5 +39,5 @@ sealed class FakeServer : IDisposable
         });
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _listener.Abort();
 }

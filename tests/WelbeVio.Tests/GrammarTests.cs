@@ -110,7 +110,7 @@ public class GrammarTests
         {
             using var form = new GrammarForm("This tset", new AppSettings());
             form.Show();
-            var status = Ui.All(form).OfType<Label>().First(l => l.Text.StartsWith("Перевіряю"));
+            var status = Ui.All(form).OfType<Label>().First(l => l.Text.StartsWith("Перевіряю") || l.Text.StartsWith("Забагато"));
             void WaitFor(string text) => Ui.Until(() => status.Text.StartsWith(text));
             WaitFor("Забагато");
             Assert.StartsWith("Забагато перевірок за хвилину", status.Text);

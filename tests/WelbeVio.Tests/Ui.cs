@@ -46,16 +46,20 @@ static class Ui
     {
         var seen = new List<string>();
         var known = Application.OpenForms.Cast<Form>().ToList();
+        var answered = new HashSet<Form>();
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !known.Contains(f)).ToList())
+            // A dialog is answered on the tick after it shows, once its modal loop runs; one that
+            // is still open later is clicked again.
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !known.Contains(f)).ToList())
             {
-                seen.Add(string.Join(" ", All(f).Select(c => c.Text)));
-                var button = All(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == answer)
-                             ?? All(f).OfType<Button>().First();
+                if (answered.Add(f)) { seen.Add(string.Join(" ", All(f).Select(c => c.Text))); continue; }
+                // Mono's message box sets no DialogResult on its buttons: they are told by their text.
+                var buttons = All(f).OfType<Button>().ToList();
+                var button = buttons.FirstOrDefault(b => b.Text.Replace("&", "") == answer.ToString())
+                             ?? buttons.FirstOrDefault(b => b.DialogResult == answer) ?? buttons.First();
                 button.PerformClick();
-                known.Add(f);
             }
         };
         timer.Start();
