@@ -26,6 +26,38 @@ public static class Native
         public RECT rcCaret;
     }
 
+    [StructLayout(LayoutKind.Sequential)]
+    struct MOUSEINPUT { public int dx, dy; public uint mouseData, dwFlags, time; public nint dwExtraInfo; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct KEYBDINPUT { public ushort wVk, wScan; public uint dwFlags, time; public nint dwExtraInfo; }
+
+    [StructLayout(LayoutKind.Explicit)]
+    struct InputUnion { [FieldOffset(0)] public MOUSEINPUT mi; [FieldOffset(0)] public KEYBDINPUT ki; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct INPUT { public uint type; public InputUnion u; }
+
+    [DllImport("user32.dll", SetLastError = true)] static extern uint SendInput(uint count, INPUT[] inputs, int size);
+
+    /// <summary>Натискає комбінацію від імені користувача: модифікатори, клавіша, відпускання навпаки.</summary>
+    public static void SendKeys(params Keys[] keys)
+    {
+        const uint KEYEVENTF_KEYUP = 2;
+        var inputs = keys.Select(k => Key(k, 0)).Concat(keys.Reverse().Select(k => Key(k, KEYEVENTF_KEYUP))).ToArray();
+        SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
+
+        static INPUT Key(Keys k, uint flags) => new() { type = 1, u = new InputUnion { ki = new KEYBDINPUT { wVk = (ushort)k, dwFlags = flags } } };
+    }
+
+    /// <summary>Ім'я процесу вікна ("" — невідомо).</summary>
+    public static string ProcessName(nint hwnd)
+    {
+        GetWindowThreadProcessId(hwnd, out uint pid);
+        try { using var p = System.Diagnostics.Process.GetProcessById((int)pid); return p.ProcessName; }
+        catch { return ""; }
+    }
+
     [DllImport("user32.dll", SetLastError = true)] public static extern nint SetWindowsHookEx(int idHook, HookProc fn, nint hMod, uint threadId);
     [DllImport("user32.dll")] public static extern bool UnhookWindowsHookEx(nint hook);
     [DllImport("user32.dll")] public static extern nint CallNextHookEx(nint hook, int nCode, nint wParam, nint lParam);

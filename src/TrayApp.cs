@@ -1,0 +1,233 @@
+using System.Diagnostics;
+using System.Text;
+
+namespace WelbeVio;
+
+/// <summary>
+/// Програма в треї: завантажує дані й налаштування, показує меню шаблонів і вставляє вибраний
+/// шаблон у програму, що мала фокус.
+/// </summary>
+public sealed class TrayApp : ApplicationContext
+{
+    readonly SnippetStore _store = new();
+    readonly NotifyIcon _tray;
+    readonly ContextMenuStrip _trayMenu = new();
+    readonly ToolStripMenuItem _quickItem;
+    readonly PopupMenuService _menu = new();
+    ManagerForm? _manager;
+
+    AppSettings Settings => _store.Data.Settings;
+
+    public TrayApp()
+    {
+        _store.Load();
+        ApplySettings();
+        License.Init(_store);
+        License.BlockedNotice = LicenseForm.ShowWindow;
+        AutoBackup.RunIfDue(_store);
+
+        _trayMenu.Items.Add(Loc.T("Меню шаблонів"), AppIcon.SmallImage(16), async (_, _) => await ShowMenuAsync(null));
+        _trayMenu.Items.Add(Loc.T("Керування шаблонами…"), null, (_, _) => ShowManager());
+        _trayMenu.Items.Add(Loc.T("Гарячі клавіші шаблонів…"), null, (_, _) => ShowHotkeys());
+        _quickItem = new ToolStripMenuItem("", null, (_, _) => ChangeQuickHotkey());
+        _trayMenu.Items.Add(_quickItem);
+        _trayMenu.Items.Add(Loc.T("Перевірка помилок…"), null, (_, _) => CheckClipboard());
+        _trayMenu.Items.Add(new ToolStripSeparator());
+        _trayMenu.Items.Add(Loc.T("Налаштування…"), null, (_, _) => ShowOptions());
+        _trayMenu.Items.Add(Loc.T("Ліцензія…"), null, (_, _) => LicenseForm.ShowWindow());
+        _trayMenu.Items.Add(new ToolStripSeparator());
+        _trayMenu.Items.Add(Loc.T("Вихід"), null, (_, _) => ExitThread());
+        Theme.StyleMenu(_trayMenu);
+        UpdateQuickItem();
+
+        _tray = new NotifyIcon { Icon = AppIcon.Get(), Text = "WelbeVio", ContextMenuStrip = _trayMenu, Visible = true };
+        _tray.DoubleClick += (_, _) => ShowManager();
+
+        SingleInstance.Listen(ShowManager);
+        if (SnippetStore.CustomDirMissing)
+            _tray.ShowBalloonTip(10000, Loc.T("Папка даних недоступна"),
+                Loc.F("Папка {0} не знайдена (диск чи хмара не підключені). Працюю зі стандартною папкою; зміни не потраплять у хмару.", SnippetStore.CustomDir),
+                ToolTipIcon.Warning);
+        if (Settings.CheckUpdates) _ = CheckUpdatesAsync();
+    }
+
+    /// <summary>Тема й вигляд меню з налаштувань.</summary>
+    void ApplySettings()
+    {
+        Theme.Set(Settings.ThemeId);
+        PopupMenuService.Placement = Settings.MenuPlacement;
+        PopupMenuService.Scale = Settings.MenuScale;
+        PopupMenuService.SortByUsage = Settings.SortByUsage;
+        PopupMenuService.ShowUseCount = Settings.ShowUseCount;
+        PopupMenuService.FolderOrder = _store.Data.Folders;
+    }
+
+    void UpdateQuickItem() => _quickItem.Text = Loc.F("Швидка вставка ({0})", HotkeySpec.ToDisplay(Settings.Hotkey));
+
+    async Task CheckUpdatesAsync()
+    {
+        bool started = await Updater.CheckAndPromptAsync(null, Settings, silent: true);
+        Save();
+        if (started) ExitThread();
+    }
+
+    void Save()
+    {
+        try { _store.Save(); }
+        catch (Exception ex) { Log.Write("Не вдалося зберегти дані: " + ex.Message); }
+    }
+
+    // ------------------------------------------------------------------ вікна
+
+    public void ShowManager()
+    {
+        if (_manager is not { IsDisposed: false })
+        {
+            _manager = new ManagerForm(_store);
+            _manager.FormClosed += (_, _) => _manager = null;
+        }
+        _manager.Show();
+        if (_manager.WindowState == FormWindowState.Minimized) _manager.WindowState = FormWindowState.Normal;
+        Native.ForceForeground(_manager.Handle);
+        _manager.Activate();
+    }
+
+    void ShowHotkeys()
+    {
+        using var f = new HotkeysForm(_store);
+        f.ShowDialog();
+    }
+
+    void ChangeQuickHotkey()
+    {
+        using var f = new PickerHotkeyForm(Settings.Hotkey);
+        if (f.ShowDialog() != DialogResult.OK) return;
+        Settings.Hotkey = f.Hotkey;
+        Save();
+        UpdateQuickItem();
+    }
+
+    void ShowOptions()
+    {
+        bool autostart = AutostartHelper.IsEnabled();
+        using var f = new OptionsForm(Settings, _store);
+        var result = f.ShowDialog();
+        if (result == DialogResult.OK)
+        {
+            // OptionsForm leaves these to its caller.
+            Settings.Hotkey = f.Hotkey;
+            Settings.LastInsertionHotkey = f.LastHotkey;
+            Settings.GrammarHotkey = f.GrammarHotkey;
+            if (f.Autostart != autostart) AutostartHelper.Set(f.Autostart);
+        }
+        if (result == DialogResult.OK || f.DataChanged) Save();
+        ApplySettings();
+        UpdateQuickItem();
+        if (f.UpdateStarted) ExitThread();
+        else if (f.SettingsRestored || f.DataLocationChanged) Restart();
+    }
+
+    void Restart()
+    {
+        try { Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--restart") { UseShellExecute = false }); }
+        catch (Exception ex) { Log.Write("Не вдалося перезапустити програму: " + ex.Message); }
+        ExitThread();
+    }
+
+    /// <summary>Перевірка тексту з буфера обміну; виправлений текст повертається в буфер.</summary>
+    void CheckClipboard()
+    {
+        string text = Clipboard.ContainsText() ? Clipboard.GetText() : "";
+        if (text.Trim().Length == 0)
+        {
+            MessageBox.Show(Loc.T("У буфері обміну немає тексту. Скопіюйте текст (Ctrl+C) і натисніть кнопку ще раз."), "WelbeVio",
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        if (!GrammarForm.EnsureConsent(Settings, Save)) return;
+        using var f = new GrammarForm(text, Settings) { OkText = Loc.T("Скопіювати") };
+        if (f.ShowDialog() != DialogResult.OK) return;
+        Clipboard.SetText(f.Result.Replace("\n", Environment.NewLine));
+        _tray.ShowBalloonTip(5000, "WelbeVio", Loc.T("Виправлений текст скопійовано в буфер обміну — вставте його (Ctrl+V), куди потрібно."), ToolTipIcon.Info);
+    }
+
+    // ------------------------------------------------------------------ меню й вставка
+
+    /// <summary>Меню шаблонів (усіх або групи) біля курсора; вибраний вставляється у вікно, що мало фокус.</summary>
+    public async Task ShowMenuAsync(string? group, IReadOnlyList<Snippet>? snippets = null)
+    {
+        var target = Native.GetForegroundWindow();
+        var chosen = await _menu.ShowAsync(snippets ?? _store.Data.Snippets, group, ShowManager,
+            flat: snippets != null, fullTooltips: Settings.ShowFullText);
+        // The menu's scale changes with Ctrl+wheel and is kept in the settings.
+        if (Settings.MenuScale != PopupMenuService.Scale) { Settings.MenuScale = PopupMenuService.Scale; Save(); }
+        if (chosen != null) await InsertAsync(chosen, target);
+    }
+
+    /// <summary>
+    /// Кладе шаблон у буфер обміну, натискає Ctrl+V у вікні target і повертає попередній вміст
+    /// буфера; прикріплені файли — як задано в AttachFilesMode.
+    /// </summary>
+    public async Task InsertAsync(Snippet snippet, nint target)
+    {
+        if (License.Blocked) { License.BlockedNotice?.Invoke(); return; }
+        var files = snippet.Attachments.Select(n => Attachments.PathOf(snippet, n)).Where(File.Exists).ToList();
+        var mode = Settings.AttachFilesMode;
+        var previous = CopyOf(Clipboard.GetDataObject());
+
+        var data = new DataObject();
+        data.SetText(snippet.PlainText.Replace("\n", Environment.NewLine), TextDataFormat.UnicodeText);
+        if (snippet.Format == SnippetFormat.Html) data.SetData(DataFormats.Html, ClipboardHtml(snippet.Text));
+        Clipboard.SetDataObject(data, true);
+
+        if (target != nint.Zero) Native.ForceForeground(target);
+        Native.SendKeys(Keys.ControlKey, Keys.V);
+        await Task.Delay(PasteTiming.WaitAfterPasteMs(Native.ProcessName(target)));
+
+        if (files.Count > 0 && mode is "Paste" or "Both")
+        {
+            // The files stay on the clipboard for a second Ctrl+V.
+            var drop = new System.Collections.Specialized.StringCollection();
+            drop.AddRange(files.ToArray());
+            Clipboard.SetFileDropList(drop);
+        }
+        else if (previous != null) Clipboard.SetDataObject(previous, true);
+        if (files.Count > 0 && mode is "Drag" or "Both") FileDragForm.ShowFor(files);
+
+        snippet.UseCount++;
+        Settings.LastSnippetId = snippet.Id;
+        Save();
+    }
+
+    /// <summary>A detached copy of what the clipboard holds, to give back after the paste.</summary>
+    static DataObject? CopyOf(IDataObject? source)
+    {
+        if (source == null) return null;
+        var copy = new DataObject();
+        foreach (var format in source.GetFormats(false))
+            try { if (source.GetData(format, false) is { } value) copy.SetData(format, value); }
+            catch { }
+        return copy;
+    }
+
+    /// <summary>CF_HTML: a header with byte offsets of the HTML and of the fragment in it.</summary>
+    static string ClipboardHtml(string fragment)
+    {
+        const string header = "Version:0.9\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n";
+        string pre = "<html><body><!--StartFragment-->", post = "<!--EndFragment--></body></html>";
+        int headerLen = string.Format(header, 0, 0, 0, 0).Length;
+        int start = headerLen, fragStart = start + Encoding.UTF8.GetByteCount(pre);
+        int fragEnd = fragStart + Encoding.UTF8.GetByteCount(fragment), end = fragEnd + Encoding.UTF8.GetByteCount(post);
+        return string.Format(header, start, end, fragStart, fragEnd) + pre + fragment + post;
+    }
+
+    protected override void ExitThreadCore()
+    {
+        Save();
+        // Mono's finalizer crashes the process on a NotifyIcon still alive at exit.
+        _tray.Visible = false;
+        _tray.Dispose();
+        _menu.Dispose();
+        base.ExitThreadCore();
+    }
+}

@@ -1,0 +1,130 @@
+using System.Reflection;
+
+namespace WelbeVio.Tests;
+
+public class TrayAppTests
+{
+    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    static SnippetStore StoreWith(params Snippet[] snippets)
+    {
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\WelbeVio", false);
+        var store = TestEnv.Store();
+        store.Data.Settings.CheckUpdates = false;
+        store.Data.Settings.TrialStart = DateTime.Now;
+        store.Data.Snippets.AddRange(snippets);
+        store.Save();
+        return store;
+    }
+
+    [Fact]
+    public void StartsOnTheDataFolderAndBuildsTheTrayMenu()
+    {
+        var s = new Snippet { Name = "A", Text = "a" };
+        StoreWith(s);
+        Ui.Run(() =>
+        {
+            var app = new TrayApp();
+            try
+            {
+                var store = Field<SnippetStore>(app, "_store");
+                Assert.Equal(s.Id, Assert.Single(store.Data.Snippets).Id);
+                var items = Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Where(i => i is not ToolStripSeparator).Select(i => i.Text);
+                Assert.Equal(new[] { "Меню шаблонів", "Керування шаблонами…", "Гарячі клавіші шаблонів…", "Швидка вставка (Ctrl + Alt + V)",
+                    "Перевірка помилок…", "Налаштування…", "Ліцензія…", "Вихід" }, items);
+                Assert.True(Field<NotifyIcon>(app, "_tray").Visible);
+            }
+            finally { app.ExitThread(); }
+        });
+    }
+
+    [Fact]
+    public void InsertPastesTheTemplateAndGivesTheClipboardBack()
+    {
+        var s = new Snippet { Name = "Greeting", Text = "Добрий день!" };
+        StoreWith(s);
+        Ui.Run(() =>
+        {
+            var app = new TrayApp();
+            using var target = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(100, 100), Size = new Size(400, 200) };
+            var box = new TextBox { Dock = DockStyle.Fill, Multiline = true };
+            target.Controls.Add(box);
+            try
+            {
+                target.Show();
+                target.Activate();
+                box.Focus();
+                Ui.Until(() => box.Focused);
+                // With no window manager, keys go to the window under the pointer.
+                Cursor.Position = box.PointToScreen(new Point(20, 20));
+                Clipboard.SetText("old clipboard");
+                var task = app.InsertAsync(Field<SnippetStore>(app, "_store").Data.Snippets[0], target.Handle);
+                Ui.Until(() => task.IsCompleted && box.Text.Length > 0);
+                Assert.Equal("Добрий день!", box.Text);
+                Assert.Equal("old clipboard", Clipboard.GetText());
+            }
+            finally { app.ExitThread(); }
+        });
+        var saved = new SnippetStore();
+        saved.Load();
+        Assert.Equal(1, saved.Data.Snippets[0].UseCount);
+        Assert.Equal(s.Id, saved.Data.Settings.LastSnippetId);
+    }
+
+    [Fact]
+    public void AfterTheTrialNothingIsPastedAndTheLicenceWindowSaysWhy()
+    {
+        var s = new Snippet { Name = "Greeting", Text = "Добрий день!" };
+        var store = StoreWith(s);
+        store.Data.Settings.TrialStart = DateTime.Now.AddDays(-20);
+        store.Save();
+        Ui.Run(() =>
+        {
+            var app = new TrayApp();
+            try
+            {
+                Clipboard.SetText("old clipboard");
+                var task = app.InsertAsync(s, nint.Zero);
+                Ui.Until(() => task.IsCompleted);
+                Assert.Equal("old clipboard", Clipboard.GetText());
+                var licence = Application.OpenForms.OfType<LicenseForm>().Single();
+                Assert.Contains(Ui.All(licence).OfType<Label>(), l => l.Text.StartsWith("Пробний період закінчився"));
+                licence.Close();
+                Assert.Equal(0, s.UseCount);
+            }
+            finally { app.ExitThread(); }
+        });
+    }
+
+    [Fact]
+    public void OptionsFlowAppliesTheReturnedCombos()
+    {
+        StoreWith();
+        Ui.Run(() =>
+        {
+            var app = new TrayApp();
+            try
+            {
+                using var t = new System.Windows.Forms.Timer { Interval = 100 };
+                t.Tick += (_, _) =>
+                {
+                    if (Application.OpenForms.OfType<OptionsForm>().FirstOrDefault() is not { Visible: true } f) return;
+                    t.Stop();
+                    Field<ComboCapture>(f, "_hotkey").SetHotkey("Ctrl+Shift+Q");
+                    Field<ComboCapture>(f, "_lastKey").SetHotkey("Ctrl+Shift+L");
+                    Field<ComboCapture>(f, "_grammarKey").SetHotkey("Ctrl+Shift+G");
+                    Ui.All(f).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                };
+                t.Start();
+                Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Налаштування…").PerformClick();
+                var item = Field<ToolStripMenuItem>(app, "_quickItem");
+                Assert.Equal("Швидка вставка (Ctrl + Shift + Q)", item.Text);
+            }
+            finally { app.ExitThread(); }
+        });
+        var saved = new SnippetStore();
+        saved.Load();
+        var st = saved.Data.Settings;
+        Assert.Equal(("Ctrl+Shift+Q", "Ctrl+Shift+L", "Ctrl+Shift+G"), (st.Hotkey, st.LastInsertionHotkey, st.GrammarHotkey));
+    }
+}
