@@ -50,6 +50,48 @@ public static class HotkeySpec
         _ => p,
     }));
 
+    public const uint MOD_ALT = 1, MOD_CONTROL = 2, MOD_SHIFT = 4, MOD_WIN = 8;
+
+    /// <summary>
+    /// A combination as the system takes it: modifiers (MOD_*), then either a key, which
+    /// RegisterHotKey takes when no mouse part is in it, or a mouse button for the mouse hook;
+    /// MouseL/MouseR are buttons held while the key or button is pressed.
+    /// </summary>
+    public sealed record Combo(uint Mods, Keys Key, string? Mouse, bool HeldLeft, bool HeldRight)
+    {
+        public bool KeyboardOnly => Mouse == null && !HeldLeft && !HeldRight;
+    }
+
+    static readonly string[] MouseButtons = { "MouseMiddle", "MouseX1", "MouseX2", "MouseLeft", "MouseRight", "MouseLR" };
+
+    /// <summary>null when the text is no combination: one key or mouse button, the rest modifiers.</summary>
+    public static Combo? Parse(string combo)
+    {
+        uint mods = 0;
+        Keys key = Keys.None;
+        string? mouse = null;
+        bool left = false, right = false;
+        foreach (var p in Parts(combo))
+        {
+            switch (p.ToLowerInvariant())
+            {
+                case "ctrl": mods |= MOD_CONTROL; break;
+                case "alt": mods |= MOD_ALT; break;
+                case "shift": mods |= MOD_SHIFT; break;
+                case "lwin" or "rwin" or "win": mods |= MOD_WIN; break;
+                case "mousel": left = true; break;
+                case "mouser": right = true; break;
+                default:
+                    if (key != Keys.None || mouse != null) return null;
+                    mouse = MouseButtons.FirstOrDefault(b => b.Equals(p, StringComparison.OrdinalIgnoreCase));
+                    if (mouse == null && KeyFor(p) is not { } k) return null;
+                    else if (mouse == null) key = KeyFor(p)!.Value;
+                    break;
+            }
+        }
+        return key == Keys.None && mouse == null ? null : new Combo(mods, key, mouse, left, right);
+    }
+
     static string[] Parts(string combo) =>
         (combo ?? "").Split('+').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
 

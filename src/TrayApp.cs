@@ -14,7 +14,12 @@ public sealed class TrayApp : ApplicationContext
     readonly ContextMenuStrip _trayMenu = new();
     readonly ToolStripMenuItem _quickItem;
     readonly PopupMenuService _menu = new();
+    readonly HotkeyWindow _hotkeys = new();
+    readonly KeyboardHook _keyboard;
     ManagerForm? _manager;
+
+    /// <summary>The longest text the error check of a field sends.</summary>
+    const int MaxCheckLength = 20000;
 
     AppSettings Settings => _store.Data.Settings;
 
@@ -42,6 +47,16 @@ public sealed class TrayApp : ApplicationContext
 
         _tray = new NotifyIcon { Icon = AppIcon.Get(), Text = "WelbeVio", ContextMenuStrip = _trayMenu, Visible = true };
         _tray.DoubleClick += (_, _) => ShowManager();
+
+        _hotkeys.Pressed += OnHotkey;
+        _hotkeys.ClipboardChanged += () =>
+        {
+            try { if (Settings.ClipboardHistory && Clipboard.ContainsText()) ClipboardHistory.Add(Clipboard.GetText()); }
+            catch (Exception ex) { Log.Write("Історія буфера обміну: " + ex.Message); }
+        };
+        _keyboard = new KeyboardHook(_store, _hotkeys);
+        _keyboard.PhraseRepeated += SuggestTemplate;
+        RegisterHotkeys();
 
         SingleInstance.Listen(ShowManager);
         if (SnippetStore.CustomDirMissing)
@@ -96,6 +111,7 @@ public sealed class TrayApp : ApplicationContext
     {
         using var f = new HotkeysForm(_store);
         f.ShowDialog();
+        RegisterHotkeys();
     }
 
     void ChangeQuickHotkey()
@@ -105,6 +121,7 @@ public sealed class TrayApp : ApplicationContext
         Settings.Hotkey = f.Hotkey;
         Save();
         UpdateQuickItem();
+        RegisterHotkeys();
     }
 
     void ShowOptions()
@@ -123,6 +140,7 @@ public sealed class TrayApp : ApplicationContext
         if (result == DialogResult.OK || f.DataChanged) Save();
         ApplySettings();
         UpdateQuickItem();
+        RegisterHotkeys();
         if (f.UpdateStarted) ExitThread();
         else if (f.SettingsRestored || f.DataLocationChanged) Restart();
     }
@@ -173,16 +191,10 @@ public sealed class TrayApp : ApplicationContext
         if (License.Blocked) { License.BlockedNotice?.Invoke(); return; }
         var files = snippet.Attachments.Select(n => Attachments.PathOf(snippet, n)).Where(File.Exists).ToList();
         var mode = Settings.AttachFilesMode;
-        var previous = CopyOf(Clipboard.GetDataObject());
-
         var data = new DataObject();
         data.SetText(snippet.PlainText.Replace("\n", Environment.NewLine), TextDataFormat.UnicodeText);
         if (snippet.Format == SnippetFormat.Html) data.SetData(DataFormats.Html, ClipboardHtml(snippet.Text));
-        Clipboard.SetDataObject(data, true);
-
-        if (target != nint.Zero) Native.ForceForeground(target);
-        Native.SendKeys(Keys.ControlKey, Keys.V);
-        await Task.Delay(PasteTiming.WaitAfterPasteMs(Native.ProcessName(target)));
+        var previous = await PasteAsync(data, target);
 
         if (files.Count > 0 && mode is "Paste" or "Both")
         {
@@ -197,6 +209,17 @@ public sealed class TrayApp : ApplicationContext
         snippet.UseCount++;
         Settings.LastSnippetId = snippet.Id;
         Save();
+    }
+
+    /// <summary>Ctrl+V of data in the target window; returns what the clipboard held before.</summary>
+    static async Task<DataObject?> PasteAsync(DataObject data, nint target)
+    {
+        var previous = CopyOf(Clipboard.GetDataObject());
+        Clipboard.SetDataObject(data, true);
+        if (target != nint.Zero) Native.ForceForeground(target);
+        Native.SendKeys(Keys.ControlKey, Keys.V);
+        await Task.Delay(PasteTiming.WaitAfterPasteMs(Native.ProcessName(target)));
+        return previous;
     }
 
     /// <summary>A detached copy of what the clipboard holds, to give back after the paste.</summary>
@@ -221,9 +244,114 @@ public sealed class TrayApp : ApplicationContext
         return string.Format(header, start, end, fragStart, fragEnd) + pre + fragment + post;
     }
 
+    // ------------------------------------------------------------------ гарячі клавіші
+
+    /// <summary>
+    /// Registers the quick-insert combination, «insert the last», the error check and each template
+    /// combination once; one that cannot be taken is told, the others still work.
+    /// </summary>
+    void RegisterHotkeys()
+    {
+        _hotkeys.Clear();
+        var taken = new List<string>();
+        void Take(string combo, string failText)
+        {
+            if (combo.Length == 0 || taken.Any(t => HotkeySpec.SameCombo(t, combo))) return;
+            if (_hotkeys.Register(combo)) taken.Add(combo);
+            else _tray.ShowBalloonTip(10000, "WelbeVio", Loc.F(failText, HotkeySpec.ToDisplay(combo)), ToolTipIcon.Warning);
+        }
+        Take(Settings.Hotkey, Loc.T("Не вдалося зайняти гарячу клавішу {0} (можливо, її вже використовує інша програма). ") + Loc.T("Змініть її в меню іконки: Налаштування."));
+        const string busy = "Не вдалося зайняти гарячу клавішу {0}: її, імовірно, вже використовує інша програма або Windows.";
+        Take(Settings.LastInsertionHotkey, Loc.T(busy));
+        Take(Settings.GrammarHotkey, Loc.T(busy));
+        foreach (var h in Settings.SnippetHotkeys) Take(h.Combo, Loc.T(busy));
+    }
+
+    /// <summary>What a template combination does: one of its bindings' menus, or its templates.</summary>
+    internal static (string Action, string Group, List<Snippet> Snippets)? ActionFor(StoreData data, string combo)
+    {
+        var bindings = data.Settings.SnippetHotkeys.Where(h => HotkeySpec.SameCombo(h.Combo, combo)).ToList();
+        if (bindings.FirstOrDefault(h => h.Action != "Insert") is { } menu) return (menu.Action, menu.Group, new());
+        var snippets = bindings.Select(h => data.Snippets.FirstOrDefault(s => s.Id == h.SnippetId)).OfType<Snippet>().ToList();
+        return snippets.Count == 0 ? null : ("Insert", "", snippets);
+    }
+
+    /// <summary>Template hotkeys and «insert the last» keep to the allowed programs when the scope says so.</summary>
+    bool InScope(nint window) =>
+        !Settings.ScopeAppliesToHotkeys || KeyboardHook.InScope(Settings, Native.ProcessName(window), Native.WindowTitle(window));
+
+    async void OnHotkey(string combo)
+    {
+        try
+        {
+            var fg = Native.GetForegroundWindow();
+            // The quick-insert combination works everywhere.
+            if (HotkeySpec.SameCombo(combo, Settings.Hotkey)) await ShowMenuAsync(null);
+            else if (HotkeySpec.SameCombo(combo, Settings.GrammarHotkey)) await CheckFieldAsync(fg);
+            else if (!InScope(fg)) return;
+            else if (HotkeySpec.SameCombo(combo, Settings.LastInsertionHotkey))
+            {
+                if (_store.Data.Snippets.FirstOrDefault(s => s.Id == Settings.LastSnippetId) is { } last) await InsertAsync(last, fg);
+            }
+            else switch (ActionFor(_store.Data, combo))
+            {
+                case ("MenuAll", _, _): await ShowMenuAsync(null); break;
+                case ("MenuGroup", var group, _): await ShowMenuAsync(group); break;
+                case (_, _, [var one]): await InsertAsync(one, fg); break;
+                case (_, _, var several): await ShowMenuAsync(null, several); break;
+            }
+        }
+        catch (Exception ex) { CrashReporter.Report(ex, "Гаряча клавіша " + combo, false, true); }
+    }
+
+    /// <summary>
+    /// Перевірка поля, де пишуть: виділений текст (або все поле) копіюється, перевіряється у
+    /// GrammarForm, і виправлений текст вставляється на його місце.
+    /// </summary>
+    async Task CheckFieldAsync(nint target)
+    {
+        if (!GrammarForm.EnsureConsent(Settings, Save)) return;
+        var previous = CopyOf(Clipboard.GetDataObject());
+        async Task<string> Copy(bool all)
+        {
+            Clipboard.Clear();
+            if (target != nint.Zero) Native.ForceForeground(target);
+            if (all) Native.SendKeys(Keys.ControlKey, Keys.A);
+            Native.SendKeys(Keys.ControlKey, Keys.C);
+            await Task.Delay(200);
+            return Clipboard.ContainsText() ? Clipboard.GetText() : "";
+        }
+        string text = await Copy(false);
+        if (text.Trim().Length == 0) text = await Copy(true);
+        if (previous != null) Clipboard.SetDataObject(previous, true);
+
+        string? problem = text.Trim().Length == 0
+            ? Loc.F("Не знайшов тексту для перевірки. Клацніть у поле, де пишете повідомлення (або виділіть текст), і натисніть {0} ще раз.", HotkeySpec.ToDisplay(Settings.GrammarHotkey))
+            : text.Length > MaxCheckLength
+                ? Loc.F("Текст задовгий для перевірки ({0} символів, можна до {1}). Виділіть частину тексту й натисніть клавішу ще раз.", text.Length, MaxCheckLength)
+                : null;
+        if (problem != null)
+        {
+            MessageBox.Show(problem, Loc.T("Перевірка помилок"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        using var f = new GrammarForm(text, Settings);
+        if (f.ShowDialog() != DialogResult.OK) return;
+        var data = new DataObject();
+        data.SetText(f.Result.Replace("\n", Environment.NewLine), TextDataFormat.UnicodeText);
+        if (await PasteAsync(data, target) is { } before) Clipboard.SetDataObject(before, true);
+    }
+
+    /// <summary>PhraseToast for a sentence typed by hand again and again.</summary>
+    void SuggestTemplate(string phrase, int times) => PhraseToast.ShowFor(phrase, times,
+        create: () => { ShowManager(); _manager!.NewTemplate(phrase); },
+        ignore: () => { Settings.IgnoredPhrases.Add(phrase); Save(); });
+
     protected override void ExitThreadCore()
     {
         Save();
+        _keyboard.Dispose();
+        _hotkeys.Dispose();
         // Mono's finalizer crashes the process on a NotifyIcon still alive at exit.
         _tray.Visible = false;
         _tray.Dispose();

@@ -62,6 +62,9 @@ BOOL UnregisterHotKey(HWND h, int id) { return 1; }
 BOOL AddClipboardFormatListener(HWND h) { return 1; }
 BOOL RemoveClipboardFormatListener(HWND h) { return 1; }
 short GetAsyncKeyState(int vk) { return 0; }
+BOOL GetKeyboardState(unsigned char *state) { memset(state, 0, 256); return 1; }
+intptr_t GetKeyboardLayout(unsigned thread) { return 0x04090409; }
+int ToUnicodeEx(unsigned vk, unsigned scan, const unsigned char *state, uint16_t *buf, int size, unsigned flags, intptr_t layout) { return 0; }
 
 /* ---- kernel32 ---- */
 intptr_t GetModuleHandle(const uint16_t *name) { return 0x400000; }
