@@ -11,7 +11,7 @@ public sealed class OptionsForm : SkinForm
     private readonly ListBox _sections = new()
     {
         ItemHeight = 36, Font = new Font("Segoe UI Semibold", 10F),
-        IntegralHeight = false, DrawMode = DrawMode.OwnerDrawFixed,
+        IntegralHeight = false, DrawMode = DrawMode.OwnerDrawFixed, Dock = DockStyle.Fill,
     };
     private readonly Panel _host = new() { Dock = DockStyle.Fill };
     private readonly List<(string Name, Control Page)> _pages = new();
