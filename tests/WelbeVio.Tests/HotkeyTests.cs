@@ -4,7 +4,6 @@ namespace WelbeVio.Tests;
 
 public class HotkeyTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
     [Fact]
     public void CombosParseIntoWhatRegisterHotKeyAndTheHooksNeed()
@@ -94,7 +93,7 @@ public class HotkeyTests
             var app = new TrayApp();
             try
             {
-                var hook = Field<KeyboardHook>(app, "_keyboard");
+                var hook = Ui.Field<KeyboardHook>(app, "_keyboard");
                 var feed = typeof(KeyboardHook).GetMethod("Feed", BindingFlags.NonPublic | BindingFlags.Instance)!;
                 void Type(string text) { foreach (var c in text) feed.Invoke(hook, new object[] { c }); }
                 PhraseToast? Toast() => Application.OpenForms.OfType<PhraseToast>().SingleOrDefault();
@@ -132,7 +131,7 @@ public class HotkeyTests
             var app = new TrayApp();
             try
             {
-                var window = Field<HotkeyWindow>(app, "_hotkeys");
+                var window = Ui.Field<HotkeyWindow>(app, "_hotkeys");
                 var wndProc = typeof(HotkeyWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!;
                 void Copied(string text)
                 {
@@ -140,7 +139,7 @@ public class HotkeyTests
                     wndProc.Invoke(window, new object[] { Message.Create(window.Handle, 0x031D, IntPtr.Zero, IntPtr.Zero) });
                 }
                 Copied("off");
-                Field<SnippetStore>(app, "_store").Data.Settings.ClipboardHistory = true;
+                Ui.Field<SnippetStore>(app, "_store").Data.Settings.ClipboardHistory = true;
                 Copied("one");
                 Copied("two");
                 Copied("one");

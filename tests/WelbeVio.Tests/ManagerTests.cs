@@ -1,11 +1,7 @@
-using System.Reflection;
-
 namespace WelbeVio.Tests;
 
 public class ManagerTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
-    static object? Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args);
 
     static (SnippetStore, Snippet, Snippet, Snippet) Store()
     {
@@ -40,19 +36,19 @@ public class ManagerTests
         {
             using var form = new ManagerForm(store);
             form.Show();
-            var tree = Field<ModernTree>(form, "_tree");
+            var tree = Ui.Field<ModernTree>(form, "_tree");
             Assert.Equal(new[] { "Порожня (0)", "Пошта (1)", "  Офіційні (1)", "    Підпис", "Чат (2)", "  Привітання", "  Прощання" }, Lines(tree.Nodes));
             Assert.Equal("Ctrl+1", tree.SnippetKeys[a.Id]);
 
-            Field<TextBox>(form, "_search").Text = "пова";
+            Ui.Field<TextBox>(form, "_search").Text = "пова";
             Assert.True(tree.FlatResults);
             Assert.Equal(new[] { "Підпис" }, Lines(tree.Nodes));
             Assert.False(tree.Highlight!.IsEmpty);
 
-            Field<TextBox>(form, "_search").Text = "";
+            Ui.Field<TextBox>(form, "_search").Text = "";
             tree.SelectedNode = N(tree, "Чат", "Привітання");
-            Assert.Equal(("Привітання", ";hi", "Чат", "Добрий день"), (Field<TextBox>(form, "_name").Text, Field<TextBox>(form, "_abbr").Text,
-                Field<TextBox>(form, "_folder").Text, Field<TextBox>(form, "_text").Text));
+            Assert.Equal(("Привітання", ";hi", "Чат", "Добрий день"), (Ui.Field<TextBox>(form, "_name").Text, Ui.Field<TextBox>(form, "_abbr").Text,
+                Ui.Field<TextBox>(form, "_folder").Text, Ui.Field<TextBox>(form, "_text").Text));
         });
     }
 
@@ -64,10 +60,10 @@ public class ManagerTests
         {
             using var form = new ManagerForm(store);
             form.Show();
-            var tree = Field<ModernTree>(form, "_tree");
+            var tree = Ui.Field<ModernTree>(form, "_tree");
             tree.SelectedNode = N(tree, "Чат", "Прощання");
-            var name = Field<TextBox>(form, "_name");
-            var abbr = Field<TextBox>(form, "_abbr");
+            var name = Ui.Field<TextBox>(form, "_name");
+            var abbr = Ui.Field<TextBox>(form, "_abbr");
             bool saved = true;
             name.Text = " ";
             var shown = Ui.Answering(DialogResult.OK, () => saved = form.Save());
@@ -80,7 +76,7 @@ public class ManagerTests
             Assert.Equal(3, shown.Count);
 
             abbr.Text = ";bye";
-            Field<TextBox>(form, "_folder").Text = "Чат / Нове";
+            Ui.Field<TextBox>(form, "_folder").Text = "Чат / Нове";
             Assert.True(form.Save());
         });
         var again = new SnippetStore();
@@ -97,10 +93,10 @@ public class ManagerTests
         {
             using var form = new ManagerForm(store);
             form.Show();
-            var tree = Field<ModernTree>(form, "_tree");
+            var tree = Ui.Field<ModernTree>(form, "_tree");
             tree.SelectedNode = N(tree, "Пошта", "Офіційні");
             form.NewTemplate("Набраний текст");
-            Field<TextBox>(form, "_name").Text = "Новий";
+            Ui.Field<TextBox>(form, "_name").Text = "Новий";
             Assert.True(form.Save());
         });
         var s = store.Data.Snippets.Single(x => x.Name == "Новий");
@@ -115,7 +111,7 @@ public class ManagerTests
         {
             using var form = new ManagerForm(store);
             form.Show();
-            var tree = Field<ModernTree>(form, "_tree");
+            var tree = Ui.Field<ModernTree>(form, "_tree");
             tree.SelectedNode = N(tree, "Чат");
             using (var t = new System.Windows.Forms.Timer { Interval = 100 })
             {
@@ -127,12 +123,12 @@ public class ManagerTests
                     Ui.All(p).OfType<Button>().First(b => b.Text == "OK").PerformClick();
                 };
                 t.Start();
-                Call(form, "NewFolder");
+                Ui.Call(form, "NewFolder");
             }
             Assert.Contains("Чат/Клієнти", store.Data.Folders);
 
             tree.SelectedNode = N(tree, "Чат", "Привітання");
-            Ui.Answering(DialogResult.Yes, () => Call(form, "DeleteSelected"));
+            Ui.Answering(DialogResult.Yes, () => Ui.Call(form, "DeleteSelected"));
         });
         Assert.DoesNotContain(a, store.Data.Snippets);
         Assert.NotNull(Assert.Single(store.Data.Trash).DeletedAt);
@@ -146,10 +142,10 @@ public class ManagerTests
         {
             using var form = new ManagerForm(store);
             form.Show();
-            var tree = Field<ModernTree>(form, "_tree");
-            Call(form, "Drop", c, N(tree, "Чат", "Привітання"), false);
+            var tree = Ui.Field<ModernTree>(form, "_tree");
+            Ui.Call(form, "Drop", c, N(tree, "Чат", "Привітання"), false);
             Assert.Equal(("Чат", 0, 1, 2), (c.Group, c.Order, a.Order, b.Order));
-            Call(form, "Drop", a, N(tree, "Порожня"), false);
+            Ui.Call(form, "Drop", a, N(tree, "Порожня"), false);
             Assert.Equal("Порожня", a.Group);
             Assert.Equal(new[] { "Порожня (1)", "  Привітання", "Чат (2)", "  Підпис", "  Прощання" }, Lines(tree.Nodes));
         });

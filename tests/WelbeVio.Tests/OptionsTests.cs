@@ -1,15 +1,7 @@
-using System.Reflection;
-
 namespace WelbeVio.Tests;
 
 public class OptionsTests
 {
-    static void Invoke(object target, string method) =>
-        target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, null);
-
-    static T Field<T>(object target, string name) =>
-        (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
-
     [Fact]
     public void OptionsFormWritesEachControlBackOnOk()
     {
@@ -21,22 +13,22 @@ public class OptionsTests
             using var form = new OptionsForm(s, store);
             form.Show();
             Application.DoEvents();
-            Field<CheckBox>(form, "_showFull").Checked = true;
-            Field<CheckBox>(form, "_sortUsage").Checked = true;
-            Field<RadioButton>(form, "_menuCenter").Checked = true;
-            Field<RadioButton>(form, "_attachBoth").Checked = true;
-            Field<NumericUpDown>(form, "_trashDays").Value = 0;
-            Field<ComboBox>(form, "_language").SelectedIndex = 2;
-            Field<PickField>(form, "_grammarLang").SelectedIndex = 1;
-            Field<ComboCapture>(form, "_lastKey").SetHotkey("Ctrl+Alt+L");
-            Field<TextBox>(form, "_exclInput").Text = @"C:\Tools\Slack.EXE";
-            Invoke(form, "RemoveExcluded");
-            Field<ListBox>(form, "_excluded").SelectedIndex = 0;
-            Invoke(form, "RemoveExcluded");
-            Field<TextBox>(form, "_allowProc").Text = "chrome.exe";
-            Field<TextBox>(form, "_allowTitle").Text = "Gmail";
-            Invoke(form, "AddAllowed");
-            Invoke(form, "Save");
+            Ui.Field<CheckBox>(form, "_showFull").Checked = true;
+            Ui.Field<CheckBox>(form, "_sortUsage").Checked = true;
+            Ui.Field<RadioButton>(form, "_menuCenter").Checked = true;
+            Ui.Field<RadioButton>(form, "_attachBoth").Checked = true;
+            Ui.Field<NumericUpDown>(form, "_trashDays").Value = 0;
+            Ui.Field<ComboBox>(form, "_language").SelectedIndex = 2;
+            Ui.Field<PickField>(form, "_grammarLang").SelectedIndex = 1;
+            Ui.Field<ComboCapture>(form, "_lastKey").SetHotkey("Ctrl+Alt+L");
+            Ui.Field<TextBox>(form, "_exclInput").Text = @"C:\Tools\Slack.EXE";
+            Ui.Call(form, "RemoveExcluded");
+            Ui.Field<ListBox>(form, "_excluded").SelectedIndex = 0;
+            Ui.Call(form, "RemoveExcluded");
+            Ui.Field<TextBox>(form, "_allowProc").Text = "chrome.exe";
+            Ui.Field<TextBox>(form, "_allowTitle").Text = "Gmail";
+            Ui.Call(form, "AddAllowed");
+            Ui.Call(form, "Save");
 
             Assert.Equal(DialogResult.OK, form.DialogResult);
             Assert.Equal("Ctrl+Alt+L", form.LastHotkey);
@@ -57,15 +49,15 @@ public class OptionsTests
         {
             using var form = new OptionsForm(s, store);
             form.Show();
-            var quick = Field<ComboCapture>(form, "_hotkey");
+            var quick = Ui.Field<ComboCapture>(form, "_hotkey");
             quick.SetHotkey("");
-            var shown = Ui.Answering(DialogResult.OK, () => Invoke(form, "Save"));
+            var shown = Ui.Answering(DialogResult.OK, () => Ui.Call(form, "Save"));
             quick.SetHotkey("Ctrl+Alt+V");
-            Field<ComboCapture>(form, "_grammarKey").SetHotkey("Alt+Ctrl+V");
-            shown.AddRange(Ui.Answering(DialogResult.OK, () => Invoke(form, "Save")));
-            Field<ComboCapture>(form, "_grammarKey").SetHotkey("");
-            Field<RadioButton>(form, "_engAi").Checked = true;
-            shown.AddRange(Ui.Answering(DialogResult.OK, () => Invoke(form, "Save")));
+            Ui.Field<ComboCapture>(form, "_grammarKey").SetHotkey("Alt+Ctrl+V");
+            shown.AddRange(Ui.Answering(DialogResult.OK, () => Ui.Call(form, "Save")));
+            Ui.Field<ComboCapture>(form, "_grammarKey").SetHotkey("");
+            Ui.Field<RadioButton>(form, "_engAi").Checked = true;
+            shown.AddRange(Ui.Answering(DialogResult.OK, () => Ui.Call(form, "Save")));
             Assert.Equal(3, shown.Count);
             Assert.NotEqual(DialogResult.OK, form.DialogResult);
         });
@@ -83,27 +75,27 @@ public class OptionsTests
         {
             using var form = new HotkeysForm(store);
             form.Show();
-            var combo = Field<ComboCapture>(form, "_combo");
-            var action = Field<ComboBox>(form, "_action");
-            var tree = Field<ModernTree>(form, "_tree");
-            var list = Field<ListBox>(form, "_list");
+            var combo = Ui.Field<ComboCapture>(form, "_combo");
+            var action = Ui.Field<ComboBox>(form, "_action");
+            var tree = Ui.Field<ModernTree>(form, "_tree");
+            var list = Ui.Field<ListBox>(form, "_list");
 
             combo.SetHotkey("Alt+V+Ctrl");
-            Assert.Single(Ui.Answering(DialogResult.OK, () => Invoke(form, "AddBinding")));   // the quick-insert combo
+            Assert.Single(Ui.Answering(DialogResult.OK, () => Ui.Call(form, "AddBinding")));   // the quick-insert combo
             combo.SetHotkey("Ctrl+MouseMiddle");
             action.SelectedIndex = 2;
             tree.SelectedNode = tree.Nodes[0].Nodes[0];
-            Invoke(form, "AddBinding");
-            Assert.Single(Ui.Answering(DialogResult.OK, () => Invoke(form, "AddBinding")));   // the same template again
+            Ui.Call(form, "AddBinding");
+            Assert.Single(Ui.Answering(DialogResult.OK, () => Ui.Call(form, "AddBinding")));   // the same template again
             Assert.Equal(new[] { "Ctrl + Миша: середня кнопка   Вставити: «A» (Work)" }, list.Items.Cast<string>());
 
             action.SelectedIndex = 1;
             tree.SelectedNode = tree.Nodes[0];
-            Ui.Answering(DialogResult.Yes, () => Invoke(form, "AddBinding"));                 // replaces the taken combo
+            Ui.Answering(DialogResult.Yes, () => Ui.Call(form, "AddBinding"));                 // replaces the taken combo
             Assert.Equal(new[] { "Ctrl + Миша: середня кнопка   Меню: група «Work»" }, list.Items.Cast<string>());
 
             list.SelectedIndex = 0;
-            Invoke(form, "RemoveSelected");
+            Ui.Call(form, "RemoveSelected");
             Assert.Empty(list.Items);
         });
         var saved = new SnippetStore();

@@ -1,10 +1,7 @@
-using System.Reflection;
-
 namespace WelbeVio.Tests;
 
 public class TrayAppTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
     static SnippetStore StoreWith(params Snippet[] snippets)
     {
@@ -27,12 +24,12 @@ public class TrayAppTests
             var app = new TrayApp();
             try
             {
-                var store = Field<SnippetStore>(app, "_store");
+                var store = Ui.Field<SnippetStore>(app, "_store");
                 Assert.Equal(s.Id, Assert.Single(store.Data.Snippets).Id);
-                var items = Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Where(i => i is not ToolStripSeparator).Select(i => i.Text);
+                var items = Ui.Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Where(i => i is not ToolStripSeparator).Select(i => i.Text);
                 Assert.Equal(new[] { "Меню шаблонів", "Керування шаблонами…", "Гарячі клавіші шаблонів…", "Швидка вставка (Ctrl + Alt + V)",
                     "Перевірка помилок…", "Налаштування…", "Ліцензія…", "Вихід" }, items);
-                Assert.True(Field<NotifyIcon>(app, "_tray").Visible);
+                Assert.True(Ui.Field<NotifyIcon>(app, "_tray").Visible);
             }
             finally { app.ExitThread(); }
         });
@@ -58,7 +55,7 @@ public class TrayAppTests
                 // With no window manager, keys go to the window under the pointer.
                 Cursor.Position = box.PointToScreen(new Point(20, 20));
                 Clipboard.SetText("old clipboard");
-                var task = app.InsertAsync(Field<SnippetStore>(app, "_store").Data.Snippets[0], target.Handle);
+                var task = app.InsertAsync(Ui.Field<SnippetStore>(app, "_store").Data.Snippets[0], target.Handle);
                 Ui.Until(() => task.IsCompleted && box.Text.Length > 0);
                 Assert.Equal("Добрий день!", box.Text);
                 Assert.Equal("old clipboard", Clipboard.GetText());
@@ -110,14 +107,14 @@ public class TrayAppTests
                 {
                     if (Application.OpenForms.OfType<OptionsForm>().FirstOrDefault() is not { Visible: true } f) return;
                     t.Stop();
-                    Field<ComboCapture>(f, "_hotkey").SetHotkey("Ctrl+Shift+Q");
-                    Field<ComboCapture>(f, "_lastKey").SetHotkey("Ctrl+Shift+L");
-                    Field<ComboCapture>(f, "_grammarKey").SetHotkey("Ctrl+Shift+G");
+                    Ui.Field<ComboCapture>(f, "_hotkey").SetHotkey("Ctrl+Shift+Q");
+                    Ui.Field<ComboCapture>(f, "_lastKey").SetHotkey("Ctrl+Shift+L");
+                    Ui.Field<ComboCapture>(f, "_grammarKey").SetHotkey("Ctrl+Shift+G");
                     Ui.All(f).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
                 };
                 t.Start();
-                Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Налаштування…").PerformClick();
-                var item = Field<ToolStripMenuItem>(app, "_quickItem");
+                Ui.Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Налаштування…").PerformClick();
+                var item = Ui.Field<ToolStripMenuItem>(app, "_quickItem");
                 Assert.Equal("Швидка вставка (Ctrl + Shift + Q)", item.Text);
             }
             finally { app.ExitThread(); }

@@ -67,6 +67,14 @@ static class Ui
         return seen;
     }
 
+    /// <summary>A private field of the window under test (its controls).</summary>
+    public static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o)!;
+
+    /// <summary>A private method of the window under test, as its button or menu would call it.</summary>
+    public static object? Call(object o, string name, params object[] args) =>
+        o.GetType().GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(o, args);
+
     public static IEnumerable<Control> All(Control c) =>
         c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 }
