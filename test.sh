@@ -12,4 +12,5 @@ if ((${#need[@]})); then
   apt-get update -q && apt-get install -y -q "${need[@]}"
 fi
 export MONO_IOMAP=all
-xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test WelbeVio.sln
+# A test that hangs (a dialog nobody answers) ends the run rather than CI's time.
+timeout 1800 xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test WelbeVio.sln
