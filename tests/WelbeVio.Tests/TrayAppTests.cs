@@ -69,6 +69,31 @@ public class TrayAppTests
     }
 
     [Fact]
+    public void AttachedFilesAreOfferedToDragAndLeftOnTheClipboard()
+    {
+        var s = new Snippet { Name = "With file", Text = "see the file" };
+        var store = StoreWith(s);
+        var src = Path.Combine(TestEnv.NewDir(), "report.txt");
+        File.WriteAllText(src, "report");
+        Attachments.Add(s, src);
+        store.Data.Settings.AttachFilesMode = "Both";
+        store.Save();
+        Ui.Run(() =>
+        {
+            var app = new TrayApp();
+            try
+            {
+                Clipboard.SetText("old clipboard");
+                var task = app.InsertAsync(Ui.Field<SnippetStore>(app, "_store").Data.Snippets[0], nint.Zero);
+                Ui.Until(() => task.IsCompleted);
+                Assert.Equal(new[] { Attachments.PathOf(s, "report.txt") }, Clipboard.GetFileDropList().Cast<string>());
+                Application.OpenForms.OfType<FileDragForm>().Single().Close();
+            }
+            finally { app.ExitThread(); }
+        });
+    }
+
+    [Fact]
     public void AfterTheTrialNothingIsPastedAndTheLicenceWindowSaysWhy()
     {
         var s = new Snippet { Name = "Greeting", Text = "Добрий день!" };
