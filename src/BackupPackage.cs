@@ -17,14 +17,7 @@ public static class BackupPackage
     public static void CreateExport(string path, IEnumerable<Snippet> snippets, IEnumerable<SnippetHotkey> hotkeys)
     {
         var list = snippets.ToList();
-        string tmp = NewTempDir();
-        try
-        {
-            var json = Path.Combine(tmp, DataName);
-            SnippetTransfer.Write(json, list, false, hotkeys);
-            Create(path, File.ReadAllText(json), list);
-        }
-        finally { DeleteQuietly(tmp); }
+        Create(path, SnippetTransfer.ExportJson(list, hotkeys), list);
     }
 
     static void Create(string path, string json, IEnumerable<Snippet> snippets)

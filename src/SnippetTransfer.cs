@@ -63,11 +63,7 @@ public static class SnippetTransfer
     {
         if (!csv)
         {
-            var list = snippets.ToList();
-            var ids = list.Select(s => s.Id).ToHashSet();
-            // Template hotkeys go along only when their template does; menu hotkeys always.
-            var data = new ExportData { Snippets = list, Hotkeys = hotkeys.Where(h => h.Action != "Insert" || ids.Contains(h.SnippetId)).ToList() };
-            File.WriteAllText(path, JsonSerializer.Serialize(data, SnippetStore.JsonOptions));
+            File.WriteAllText(path, ExportJson(snippets, hotkeys));
             return;
         }
         var sb = new StringBuilder("Name,Abbreviation,Text,Folder\r\n");
@@ -77,6 +73,15 @@ public static class SnippetTransfer
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
 
         static string Quote(string v) => v.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v;
+    }
+
+    /// <summary>The JSON export: the templates and their hotkeys (menu hotkeys always), no settings.</summary>
+    internal static string ExportJson(IEnumerable<Snippet> snippets, IEnumerable<SnippetHotkey> hotkeys)
+    {
+        var list = snippets.ToList();
+        var ids = list.Select(s => s.Id).ToHashSet();
+        var data = new ExportData { Snippets = list, Hotkeys = hotkeys.Where(h => h.Action != "Insert" || ids.Contains(h.SnippetId)).ToList() };
+        return JsonSerializer.Serialize(data, SnippetStore.JsonOptions);
     }
 
     // ------------------------------------------------------------------ таблиці
