@@ -82,9 +82,7 @@ public class HotkeyTests
     [Fact]
     public void RepeatedSentencesLeadToThePhraseToastAndItsRefusalIsKept()
     {
-        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\WelbeVio", false);
-        var store = TestEnv.Store();
-        store.Data.Settings.CheckUpdates = false;
+        var store = TestEnv.TrayStore();
         store.Data.Settings.SuggestNewAfter = 3;
         store.Data.Settings.IgnoredPhrases.Add("Не пропонуйте це речення.");
         store.Save();
@@ -121,10 +119,7 @@ public class HotkeyTests
     [Fact]
     public void ClipboardHistoryRecordsWhileItsSettingIsOn()
     {
-        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\WelbeVio", false);
-        var store = TestEnv.Store();
-        store.Data.Settings.CheckUpdates = false;
-        store.Save();
+        TestEnv.TrayStore();
         ClipboardHistory.Clear();
         Ui.Run(() =>
         {

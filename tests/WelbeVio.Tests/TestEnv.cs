@@ -23,6 +23,21 @@ static class TestEnv
         return d;
     }
 
+    /// <summary>
+    /// A saved store for a TrayApp: no update check at start and a fresh trial (Mono keeps its
+    /// registry in ~/.mono, which outlives a test run).
+    /// </summary>
+    public static SnippetStore TrayStore(params Snippet[] snippets)
+    {
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\WelbeVio", false);
+        var store = Store();
+        store.Data.Settings.CheckUpdates = false;
+        store.Data.Settings.TrialStart = DateTime.Now;
+        store.Data.Snippets.AddRange(snippets);
+        store.Save();
+        return store;
+    }
+
     /// <summary>A store in a fresh DirOverride folder.</summary>
     public static SnippetStore Store()
     {

@@ -3,22 +3,11 @@ namespace WelbeVio.Tests;
 public class TrayAppTests
 {
 
-    static SnippetStore StoreWith(params Snippet[] snippets)
-    {
-        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\WelbeVio", false);
-        var store = TestEnv.Store();
-        store.Data.Settings.CheckUpdates = false;
-        store.Data.Settings.TrialStart = DateTime.Now;
-        store.Data.Snippets.AddRange(snippets);
-        store.Save();
-        return store;
-    }
-
     [Fact]
     public void StartsOnTheDataFolderAndBuildsTheTrayMenu()
     {
         var s = new Snippet { Name = "A", Text = "a" };
-        StoreWith(s);
+        TestEnv.TrayStore(s);
         Ui.Run(() =>
         {
             var app = new TrayApp();
@@ -39,7 +28,7 @@ public class TrayAppTests
     public void InsertPastesTheTemplateAndGivesTheClipboardBack()
     {
         var s = new Snippet { Name = "Greeting", Text = "Добрий день!" };
-        StoreWith(s);
+        TestEnv.TrayStore(s);
         Ui.Run(() =>
         {
             var app = new TrayApp();
@@ -72,7 +61,7 @@ public class TrayAppTests
     public void AttachedFilesAreOfferedToDragAndLeftOnTheClipboard()
     {
         var s = new Snippet { Name = "With file", Text = "see the file" };
-        var store = StoreWith(s);
+        var store = TestEnv.TrayStore(s);
         var src = Path.Combine(TestEnv.NewDir(), "report.txt");
         File.WriteAllText(src, "report");
         Attachments.Add(s, src);
@@ -97,7 +86,7 @@ public class TrayAppTests
     public void AfterTheTrialNothingIsPastedAndTheLicenceWindowSaysWhy()
     {
         var s = new Snippet { Name = "Greeting", Text = "Добрий день!" };
-        var store = StoreWith(s);
+        var store = TestEnv.TrayStore(s);
         store.Data.Settings.TrialStart = DateTime.Now.AddDays(-20);
         store.Save();
         Ui.Run(() =>
@@ -121,7 +110,7 @@ public class TrayAppTests
     [Fact]
     public void OptionsFlowAppliesTheReturnedCombos()
     {
-        StoreWith();
+        TestEnv.TrayStore();
         Ui.Run(() =>
         {
             var app = new TrayApp();
