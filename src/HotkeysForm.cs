@@ -29,7 +29,7 @@ public sealed class HotkeysForm : SkinForm
         _action.Items.AddRange(new object[] { Loc.T("Спливаюче меню — усі групи"), Loc.T("Спливаюче меню — окрема група"),
             Loc.T("Вставити шаблон (кілька на одну комбінацію — меню)") });
         _action.SelectedIndex = 0;
-        FillTree();
+        ManagerForm.AddTree(_tree.Nodes, store.Data);
 
         var remove = new Button { Text = Loc.T("Видалити"), AutoSize = true, Dock = DockStyle.Bottom };
         remove.Click += (_, _) => RemoveSelected();
@@ -50,20 +50,6 @@ public sealed class HotkeysForm : SkinForm
     }
 
     static Label Caption(string text) => new() { Text = text, Dock = DockStyle.Top, Height = 24, TextAlign = ContentAlignment.BottomLeft };
-
-    void FillTree()
-    {
-        var data = _store.Data;
-        var nodes = new Dictionary<string, TreeNode>(StringComparer.CurrentCultureIgnoreCase);
-        foreach (var f in FolderPath.AllFolders(data))
-        {
-            var n = new TreeNode(FolderPath.LeafName(f)) { Tag = new FolderTag(f, data.Snippets.Count(s => FolderPath.IsInside(s.Group, f))) };
-            (nodes.TryGetValue(FolderPath.Parent(f), out var parent) ? parent.Nodes : _tree.Nodes).Add(n);
-            nodes[f] = n;
-        }
-        foreach (var s in data.Snippets.OrderBy(s => s.Order))
-            (nodes.TryGetValue(FolderPath.Normalize(s.Group), out var parent) ? parent.Nodes : _tree.Nodes).Add(new TreeNode(s.Name) { Tag = s });
-    }
 
     string Describe(SnippetHotkey h) => h.Action switch
     {
