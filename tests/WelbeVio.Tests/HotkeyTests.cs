@@ -86,30 +86,25 @@ public class HotkeyTests
         store.Data.Settings.SuggestNewAfter = 3;
         store.Data.Settings.IgnoredPhrases.Add("Не пропонуйте це речення.");
         store.Save();
-        Ui.Run(() =>
+        Ui.RunTray(app =>
         {
-            var app = new TrayApp();
-            try
-            {
-                var hook = Ui.Field<KeyboardHook>(app, "_keyboard");
-                var feed = typeof(KeyboardHook).GetMethod("Feed", BindingFlags.NonPublic | BindingFlags.Instance)!;
-                void Type(string text) { foreach (var c in text) feed.Invoke(hook, new object[] { c }); }
-                PhraseToast? Toast() => Application.OpenForms.OfType<PhraseToast>().SingleOrDefault();
+            var hook = Ui.Field<KeyboardHook>(app, "_keyboard");
+            var feed = typeof(KeyboardHook).GetMethod("Feed", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            void Type(string text) { foreach (var c in text) feed.Invoke(hook, new object[] { c }); }
+            PhraseToast? Toast() => Application.OpenForms.OfType<PhraseToast>().SingleOrDefault();
 
-                Type("Два слова. Два слова. Два слова. Два слова.");
-                Type("Не пропонуйте  це речення. Не пропонуйте це речення. Не пропонуйте це речення.");
-                Type("Дякуємо за ваше   звернення! Дякуємо за ваше звернення!");
-                Assert.Null(Toast());
-                Type("Дякуємо за ваше звернення!");
-                var toast = Toast();
-                Assert.NotNull(toast);
+            Type("Два слова. Два слова. Два слова. Два слова.");
+            Type("Не пропонуйте  це речення. Не пропонуйте це речення. Не пропонуйте це речення.");
+            Type("Дякуємо за ваше   звернення! Дякуємо за ваше звернення!");
+            Assert.Null(Toast());
+            Type("Дякуємо за ваше звернення!");
+            var toast = Toast();
+            Assert.NotNull(toast);
 
-                // «Не пропонувати»: the second button at the bottom of the toast.
-                typeof(PhraseToast).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)!
-                    .Invoke(toast, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 200, toast!.ClientSize.Height - 20, 0) });
-                Assert.Null(Toast());
-            }
-            finally { app.ExitThread(); }
+            // «Не пропонувати»: the second button at the bottom of the toast.
+            typeof(PhraseToast).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(toast, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 200, toast!.ClientSize.Height - 20, 0) });
+            Assert.Null(Toast());
         });
         var saved = new SnippetStore();
         saved.Load();
@@ -121,26 +116,21 @@ public class HotkeyTests
     {
         TestEnv.TrayStore();
         ClipboardHistory.Clear();
-        Ui.Run(() =>
+        Ui.RunTray(app =>
         {
-            var app = new TrayApp();
-            try
+            var window = Ui.Field<HotkeyWindow>(app, "_hotkeys");
+            var wndProc = typeof(HotkeyWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            void Copied(string text)
             {
-                var window = Ui.Field<HotkeyWindow>(app, "_hotkeys");
-                var wndProc = typeof(HotkeyWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!;
-                void Copied(string text)
-                {
-                    Clipboard.SetText(text);
-                    wndProc.Invoke(window, new object[] { Message.Create(window.Handle, 0x031D, IntPtr.Zero, IntPtr.Zero) });
-                }
-                Copied("off");
-                Ui.Field<SnippetStore>(app, "_store").Data.Settings.ClipboardHistory = true;
-                Copied("one");
-                Copied("two");
-                Copied("one");
-                Assert.Equal(new[] { "one", "two" }, ClipboardHistory.Recent);
+                Clipboard.SetText(text);
+                wndProc.Invoke(window, new object[] { Message.Create(window.Handle, 0x031D, IntPtr.Zero, IntPtr.Zero) });
             }
-            finally { app.ExitThread(); }
+            Copied("off");
+            Ui.Field<SnippetStore>(app, "_store").Data.Settings.ClipboardHistory = true;
+            Copied("one");
+            Copied("two");
+            Copied("one");
+            Assert.Equal(new[] { "one", "two" }, ClipboardHistory.Recent);
         });
     }
 }

@@ -16,6 +16,14 @@ public class ManagerTests
         return (store, a, b, c);
     }
 
+    /// <summary>The manager window on a store, shown, with its tree.</summary>
+    static void WithManager(SnippetStore store, Action<ManagerForm, ModernTree> act) => Ui.Run(() =>
+    {
+        using var form = new ManagerForm(store);
+        form.Show();
+        act(form, Ui.Field<ModernTree>(form, "_tree"));
+    });
+
     /// <summary>The node at a path of node texts.</summary>
     static TreeNode N(ModernTree tree, params string[] path)
     {
@@ -32,11 +40,8 @@ public class ManagerTests
     public void TreeShowsFoldersWithCountsAndSearchListsMatches()
     {
         var (store, a, _, _) = Store();
-        Ui.Run(() =>
+        WithManager(store, (form, tree) =>
         {
-            using var form = new ManagerForm(store);
-            form.Show();
-            var tree = Ui.Field<ModernTree>(form, "_tree");
             Assert.Equal(new[] { "Порожня (0)", "Пошта (1)", "  Офіційні (1)", "    Підпис", "Чат (2)", "  Привітання", "  Прощання" }, Lines(tree.Nodes));
             Assert.Equal("Ctrl+1", tree.SnippetKeys[a.Id]);
 
@@ -56,11 +61,8 @@ public class ManagerTests
     public void SaveRefusesBadNamesAndAbbreviationsThenWritesTheStore()
     {
         var (store, a, b, _) = Store();
-        Ui.Run(() =>
+        WithManager(store, (form, tree) =>
         {
-            using var form = new ManagerForm(store);
-            form.Show();
-            var tree = Ui.Field<ModernTree>(form, "_tree");
             tree.SelectedNode = N(tree, "Чат", "Прощання");
             var name = Ui.Field<TextBox>(form, "_name");
             var abbr = Ui.Field<TextBox>(form, "_abbr");
@@ -89,11 +91,8 @@ public class ManagerTests
     public void NewTemplateGoesIntoTheChosenFolder()
     {
         var (store, _, _, _) = Store();
-        Ui.Run(() =>
+        WithManager(store, (form, tree) =>
         {
-            using var form = new ManagerForm(store);
-            form.Show();
-            var tree = Ui.Field<ModernTree>(form, "_tree");
             tree.SelectedNode = N(tree, "Пошта", "Офіційні");
             form.NewTemplate("Набраний текст");
             Ui.Field<TextBox>(form, "_name").Text = "Новий";
@@ -107,11 +106,8 @@ public class ManagerTests
     public void NewFolderThroughThePromptAndDeleteToTrash()
     {
         var (store, a, _, _) = Store();
-        Ui.Run(() =>
+        WithManager(store, (form, tree) =>
         {
-            using var form = new ManagerForm(store);
-            form.Show();
-            var tree = Ui.Field<ModernTree>(form, "_tree");
             tree.SelectedNode = N(tree, "Чат");
             using (var t = new System.Windows.Forms.Timer { Interval = 100 })
             {
@@ -138,11 +134,8 @@ public class ManagerTests
     public void DropMovesIntoAFolderAndReordersBetweenTemplates()
     {
         var (store, a, b, c) = Store();
-        Ui.Run(() =>
+        WithManager(store, (form, tree) =>
         {
-            using var form = new ManagerForm(store);
-            form.Show();
-            var tree = Ui.Field<ModernTree>(form, "_tree");
             Ui.Call(form, "Drop", c, N(tree, "Чат", "Привітання"), false);
             Assert.Equal(("Чат", 0, 1, 2), (c.Group, c.Order, a.Order, b.Order));
             Ui.Call(form, "Drop", a, N(tree, "Порожня"), false);

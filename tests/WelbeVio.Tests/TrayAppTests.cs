@@ -8,19 +8,14 @@ public class TrayAppTests
     {
         var s = new Snippet { Name = "A", Text = "a" };
         TestEnv.TrayStore(s);
-        Ui.Run(() =>
+        Ui.RunTray(app =>
         {
-            var app = new TrayApp();
-            try
-            {
-                var store = Ui.Field<SnippetStore>(app, "_store");
-                Assert.Equal(s.Id, Assert.Single(store.Data.Snippets).Id);
-                var items = Ui.Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Where(i => i is not ToolStripSeparator).Select(i => i.Text);
-                Assert.Equal(new[] { "Меню шаблонів", "Керування шаблонами…", "Гарячі клавіші шаблонів…", "Швидка вставка (Ctrl + Alt + V)",
-                    "Перевірка помилок…", "Налаштування…", "Ліцензія…", "Вихід" }, items);
-                Assert.True(Ui.Field<NotifyIcon>(app, "_tray").Visible);
-            }
-            finally { app.ExitThread(); }
+            var store = Ui.Field<SnippetStore>(app, "_store");
+            Assert.Equal(s.Id, Assert.Single(store.Data.Snippets).Id);
+            var items = Ui.Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Where(i => i is not ToolStripSeparator).Select(i => i.Text);
+            Assert.Equal(new[] { "Меню шаблонів", "Керування шаблонами…", "Гарячі клавіші шаблонів…", "Швидка вставка (Ctrl + Alt + V)",
+                "Перевірка помилок…", "Налаштування…", "Ліцензія…", "Вихід" }, items);
+            Assert.True(Ui.Field<NotifyIcon>(app, "_tray").Visible);
         });
     }
 
@@ -29,27 +24,22 @@ public class TrayAppTests
     {
         var s = new Snippet { Name = "Greeting", Text = "Добрий день!" };
         TestEnv.TrayStore(s);
-        Ui.Run(() =>
+        Ui.RunTray(app =>
         {
-            var app = new TrayApp();
             using var target = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(100, 100), Size = new Size(400, 200) };
             var box = new TextBox { Dock = DockStyle.Fill, Multiline = true };
             target.Controls.Add(box);
-            try
-            {
-                target.Show();
-                target.Activate();
-                box.Focus();
-                Ui.Until(() => box.Focused);
-                // With no window manager, keys go to the window under the pointer.
-                Cursor.Position = box.PointToScreen(new Point(20, 20));
-                Clipboard.SetText("old clipboard");
-                var task = app.InsertAsync(Ui.Field<SnippetStore>(app, "_store").Data.Snippets[0], target.Handle);
-                Ui.Until(() => task.IsCompleted && box.Text.Length > 0);
-                Assert.Equal("Добрий день!", box.Text);
-                Assert.Equal("old clipboard", Clipboard.GetText());
-            }
-            finally { app.ExitThread(); }
+            target.Show();
+            target.Activate();
+            box.Focus();
+            Ui.Until(() => box.Focused);
+            // With no window manager, keys go to the window under the pointer.
+            Cursor.Position = box.PointToScreen(new Point(20, 20));
+            Clipboard.SetText("old clipboard");
+            var task = app.InsertAsync(Ui.Field<SnippetStore>(app, "_store").Data.Snippets[0], target.Handle);
+            Ui.Until(() => task.IsCompleted && box.Text.Length > 0);
+            Assert.Equal("Добрий день!", box.Text);
+            Assert.Equal("old clipboard", Clipboard.GetText());
         });
         var saved = new SnippetStore();
         saved.Load();
@@ -67,18 +57,13 @@ public class TrayAppTests
         Attachments.Add(s, src);
         store.Data.Settings.AttachFilesMode = "Both";
         store.Save();
-        Ui.Run(() =>
+        Ui.RunTray(app =>
         {
-            var app = new TrayApp();
-            try
-            {
-                Clipboard.SetText("old clipboard");
-                var task = app.InsertAsync(Ui.Field<SnippetStore>(app, "_store").Data.Snippets[0], nint.Zero);
-                Ui.Until(() => task.IsCompleted);
-                Assert.Equal(new[] { Attachments.PathOf(s, "report.txt") }, Clipboard.GetFileDropList().Cast<string>());
-                Application.OpenForms.OfType<FileDragForm>().Single().Close();
-            }
-            finally { app.ExitThread(); }
+            Clipboard.SetText("old clipboard");
+            var task = app.InsertAsync(Ui.Field<SnippetStore>(app, "_store").Data.Snippets[0], nint.Zero);
+            Ui.Until(() => task.IsCompleted);
+            Assert.Equal(new[] { Attachments.PathOf(s, "report.txt") }, Clipboard.GetFileDropList().Cast<string>());
+            Application.OpenForms.OfType<FileDragForm>().Single().Close();
         });
     }
 
@@ -89,21 +74,16 @@ public class TrayAppTests
         var store = TestEnv.TrayStore(s);
         store.Data.Settings.TrialStart = DateTime.Now.AddDays(-20);
         store.Save();
-        Ui.Run(() =>
+        Ui.RunTray(app =>
         {
-            var app = new TrayApp();
-            try
-            {
-                Clipboard.SetText("old clipboard");
-                var task = app.InsertAsync(s, nint.Zero);
-                Ui.Until(() => task.IsCompleted);
-                Assert.Equal("old clipboard", Clipboard.GetText());
-                var licence = Application.OpenForms.OfType<LicenseForm>().Single();
-                Assert.Contains(Ui.All(licence).OfType<Label>(), l => l.Text.StartsWith("Пробний період закінчився"));
-                licence.Close();
-                Assert.Equal(0, s.UseCount);
-            }
-            finally { app.ExitThread(); }
+            Clipboard.SetText("old clipboard");
+            var task = app.InsertAsync(s, nint.Zero);
+            Ui.Until(() => task.IsCompleted);
+            Assert.Equal("old clipboard", Clipboard.GetText());
+            var licence = Application.OpenForms.OfType<LicenseForm>().Single();
+            Assert.Contains(Ui.All(licence).OfType<Label>(), l => l.Text.StartsWith("Пробний період закінчився"));
+            licence.Close();
+            Assert.Equal(0, s.UseCount);
         });
     }
 
@@ -111,27 +91,22 @@ public class TrayAppTests
     public void OptionsFlowAppliesTheReturnedCombos()
     {
         TestEnv.TrayStore();
-        Ui.Run(() =>
+        Ui.RunTray(app =>
         {
-            var app = new TrayApp();
-            try
+            using var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += (_, _) =>
             {
-                using var t = new System.Windows.Forms.Timer { Interval = 100 };
-                t.Tick += (_, _) =>
-                {
-                    if (Application.OpenForms.OfType<OptionsForm>().FirstOrDefault() is not { Visible: true } f) return;
-                    t.Stop();
-                    Ui.Field<ComboCapture>(f, "_hotkey").SetHotkey("Ctrl+Shift+Q");
-                    Ui.Field<ComboCapture>(f, "_lastKey").SetHotkey("Ctrl+Shift+L");
-                    Ui.Field<ComboCapture>(f, "_grammarKey").SetHotkey("Ctrl+Shift+G");
-                    Ui.All(f).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
-                };
-                t.Start();
-                Ui.Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Налаштування…").PerformClick();
-                var item = Ui.Field<ToolStripMenuItem>(app, "_quickItem");
-                Assert.Equal("Швидка вставка (Ctrl + Shift + Q)", item.Text);
-            }
-            finally { app.ExitThread(); }
+                if (Application.OpenForms.OfType<OptionsForm>().FirstOrDefault() is not { Visible: true } f) return;
+                t.Stop();
+                Ui.Field<ComboCapture>(f, "_hotkey").SetHotkey("Ctrl+Shift+Q");
+                Ui.Field<ComboCapture>(f, "_lastKey").SetHotkey("Ctrl+Shift+L");
+                Ui.Field<ComboCapture>(f, "_grammarKey").SetHotkey("Ctrl+Shift+G");
+                Ui.All(f).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+            };
+            t.Start();
+            Ui.Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Налаштування…").PerformClick();
+            var item = Ui.Field<ToolStripMenuItem>(app, "_quickItem");
+            Assert.Equal("Швидка вставка (Ctrl + Shift + Q)", item.Text);
         });
         var saved = new SnippetStore();
         saved.Load();

@@ -34,6 +34,14 @@ static class Ui
         t.Start();
     }
 
+    /// <summary>Runs the program's TrayApp on the UI thread for the test, and ends it as Exit does.</summary>
+    public static void RunTray(Action<TrayApp> act) => Run(() =>
+    {
+        var app = new TrayApp();
+        try { act(app); }
+        finally { app.ExitThread(); }
+    });
+
     /// <summary>Pumps messages until the condition holds or about five seconds pass.</summary>
     public static void Until(Func<bool> done)
     {
