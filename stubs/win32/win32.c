@@ -4,7 +4,8 @@
  * Win32 function the program imports, each doing the plain thing: style and scroll queries answer
  * 0, hooks and hotkeys register but never fire, the foreground window is the last one set, there
  * is no caret. SendInput replays its key events through the X server's XTest extension, so a
- * Ctrl+V reaches the window under the pointer.
+ * Ctrl+V reaches the window under the pointer; the server holds the first event about 50 ms, so
+ * that the clipboard the program has just set is claimed before the keys reach the target.
  */
 #include <stdint.h>
 #include <string.h>
@@ -117,7 +118,9 @@ unsigned SendInput(unsigned count, INPUT *inputs, int size)
         KeySym sym = keysym_for(in->u.ki.wVk);
         KeyCode code = sym == NoSymbol ? 0 : XKeysymToKeycode(dpy, sym);
         if (!code) continue;
-        XTestFakeKeyEvent(dpy, code, (in->u.ki.dwFlags & 2) ? False : True, CurrentTime);   /* KEYEVENTF_KEYUP */
+        /* Mono's clipboard claim may still wait in its own X buffer: the server holds the first
+           key 50 ms so that a warm target does not paste before the claim (and read the old one). */
+        XTestFakeKeyEvent(dpy, code, (in->u.ki.dwFlags & 2) ? False : True, sent ? CurrentTime : 50);   /* KEYEVENTF_KEYUP */
         sent++;
     }
     XFlush(dpy);
