@@ -103,6 +103,21 @@ public class ManagerTests
     }
 
     [Fact]
+    public void TextTypedIntoTheEmptyFieldsIsSavedAsANewTemplate()
+    {
+        var (store, _, _, _) = Store();
+        WithManager(store, (form, _) =>
+        {
+            Ui.Field<TextBox>(form, "_name").Text = "Набраний";
+            Ui.Field<TextBox>(form, "_folder").Text = "Чат";
+            Ui.Field<TextBox>(form, "_text").Text = "Без кнопки «Новий»";
+            Assert.True(form.Save());
+        });
+        var s = store.Data.Snippets.Single(x => x.Name == "Набраний");
+        Assert.Equal(("Чат", "Без кнопки «Новий»", 2), (s.Group, s.Text, s.Order));
+    }
+
+    [Fact]
     public void NewFolderThroughThePromptAndDeleteToTrash()
     {
         var (store, a, _, _) = Store();
