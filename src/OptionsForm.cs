@@ -43,9 +43,9 @@ public sealed class OptionsForm : SkinForm
     private readonly Label _bkInfo = new() { AutoSize = true, ForeColor = Theme.Dim, MaximumSize = new Size(470, 0), Margin = new Padding(0, 4, 0, 8) };
     private string _themeId;
     private readonly List<Panel> _themeCards = new();
-    private readonly ComboCapture _hotkey = new();
-    private readonly ComboCapture _lastKey = new() { AllowEmpty = true };
-    private readonly ComboCapture _grammarKey = new() { AllowEmpty = true };
+    private readonly ComboCapture _hotkey = new() { Width = 250 };
+    private readonly ComboCapture _lastKey = new() { AllowEmpty = true, Width = 250 };
+    private readonly ComboCapture _grammarKey = new() { AllowEmpty = true, Width = 250 };
     private const int GrammarWidth = 430;
     /// <summary>
     /// The order must match the items added to _grammarLang in the constructor: auto, Ukrainian,
@@ -537,12 +537,13 @@ public sealed class OptionsForm : SkinForm
         _exclControls.AddRange(new Control[] { exclHint, exclText, _excluded, _exclInput, running });
         _exclControls.AddRange(q1.Controls.Cast<Control>());
         _exclControls.AddRange(q2.Controls.Cast<Control>());
+        // Enter is an input key of this box, so it reaches KeyDown and not the form's
+        // AcceptButton, which would otherwise run Save().
+        _exclInput.PreviewKeyDown += (_, e) => e.IsInputKey |= e.KeyCode == Keys.Enter;
         _exclInput.KeyDown += (_, e) =>
         {
             if (e.KeyCode != Keys.Enter) return;
             AddExcluded(_exclInput.Text);
-            // Handled and SuppressKeyPress keep Enter from reaching the form's AcceptButton, which
-            // would otherwise run Save().
             e.SuppressKeyPress = e.Handled = true;
         };
         // Sets the initial enabled state. The radio buttons are checked in the constructor only

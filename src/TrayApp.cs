@@ -42,7 +42,6 @@ public sealed class TrayApp : ApplicationContext
         _trayMenu.Items.Add(Loc.T("Ліцензія…"), null, (_, _) => LicenseForm.ShowWindow());
         _trayMenu.Items.Add(new ToolStripSeparator());
         _trayMenu.Items.Add(Loc.T("Вихід"), null, (_, _) => ExitThread());
-        Theme.StyleMenu(_trayMenu);
         UpdateQuickItem();
 
         _tray = new NotifyIcon { Icon = AppIcon.Get(), Text = "WelbeVio", ContextMenuStrip = _trayMenu, Visible = true };
@@ -70,6 +69,7 @@ public sealed class TrayApp : ApplicationContext
     void ApplySettings()
     {
         Theme.Set(Settings.ThemeId);
+        Theme.StyleMenu(_trayMenu);
         PopupMenuService.Placement = Settings.MenuPlacement;
         PopupMenuService.Scale = Settings.MenuScale;
         PopupMenuService.SortByUsage = Settings.SortByUsage;

@@ -41,6 +41,34 @@ public class OptionsTests
     }
 
     [Fact]
+    public void EnterInTheExclusionsBoxAddsTheProgramAndTheWindowStays()
+    {
+        var store = TestEnv.Store();
+        Ui.Run(() =>
+        {
+            using var form = new OptionsForm(store.Data.Settings, store);
+            var excluded = Ui.Field<ListBox>(form, "_excluded");
+            using var t = new System.Windows.Forms.Timer { Interval = 100 };
+            int ticks = 0;
+            t.Tick += (_, _) =>
+            {
+                if (!form.Visible) return;
+                if (ticks++ > 0) { if (excluded.Items.Count > 0 || ticks > 30) form.Close(); return; }
+                Ui.Field<ListBox>(form, "_sections").SelectedIndex = 4;
+                var box = Ui.Field<TextBox>(form, "_exclInput");
+                ((ScrollableControl)box.Parent!.Parent!).AutoScrollPosition = new Point(0, 10000);   // the box is at the page's end
+                Ui.Click(box, 1);
+                box.Text = "KeePass";
+                Native.SendKeys(Keys.Enter);   // the dialog's own message loop takes it, as a typed key
+            };
+            t.Start();
+            // Enter taken by the form's OK button would save and close it with OK.
+            Assert.Equal(DialogResult.Cancel, form.ShowDialog());
+            Assert.Equal(new[] { "KeePass" }, excluded.Items.Cast<string>());
+        });
+    }
+
+    [Fact]
     public void OptionsFormRefusesMissingAndClashingHotkeys()
     {
         var store = TestEnv.Store();

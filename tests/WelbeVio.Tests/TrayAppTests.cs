@@ -88,7 +88,7 @@ public class TrayAppTests
     }
 
     [Fact]
-    public void OptionsFlowAppliesTheReturnedCombos()
+    public void OptionsFlowAppliesTheRecordedCombosAndTheTheme()
     {
         TestEnv.TrayStore();
         Ui.RunTray(app =>
@@ -98,19 +98,29 @@ public class TrayAppTests
             {
                 if (Application.OpenForms.OfType<OptionsForm>().FirstOrDefault() is not { Visible: true } f) return;
                 t.Stop();
-                Ui.Field<ComboCapture>(f, "_hotkey").SetHotkey("Ctrl+Shift+Q");
-                Ui.Field<ComboCapture>(f, "_lastKey").SetHotkey("Ctrl+Shift+L");
-                Ui.Field<ComboCapture>(f, "_grammarKey").SetHotkey("Ctrl+Shift+G");
+                Ui.Click(Ui.Field<List<Panel>>(f, "_themeCards")[1], 1);
+                // Each field records a middle click (the stand-in's hook sees no keys); then a combo of its own.
+                foreach (var (page, name, combo) in new[] { (2, "_lastKey", "Ctrl+Shift+L"), (3, "_grammarKey", "Ctrl+Shift+G"), (2, "_hotkey", "MouseMiddle") })
+                {
+                    Ui.Field<ListBox>(f, "_sections").SelectedIndex = page;
+                    var box = Ui.Field<ComboCapture>(f, name);
+                    var text = new Point(40, box.Height / 2);   // where the field shows its combination
+                    Ui.Click(box, 1, text);
+                    Ui.Click(box, 2, text);
+                    if (box.Hotkey == "MouseMiddle") box.SetHotkey(combo);
+                }
                 Ui.All(f).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
             };
             t.Start();
-            Ui.Field<ContextMenuStrip>(app, "_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Налаштування…").PerformClick();
-            var item = Ui.Field<ToolStripMenuItem>(app, "_quickItem");
-            Assert.Equal("Швидка вставка (Ctrl + Shift + Q)", item.Text);
+            var menu = Ui.Field<ContextMenuStrip>(app, "_trayMenu");
+            menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Налаштування…").PerformClick();
+            Assert.Equal("Швидка вставка (Миша: середня кнопка)", Ui.Field<ToolStripMenuItem>(app, "_quickItem").Text);
+            Assert.True(Theme.Current.Dark);
+            Assert.Equal(Theme.Card, menu.BackColor);
         });
         var saved = new SnippetStore();
         saved.Load();
         var st = saved.Data.Settings;
-        Assert.Equal(("Ctrl+Shift+Q", "Ctrl+Shift+L", "Ctrl+Shift+G"), (st.Hotkey, st.LastInsertionHotkey, st.GrammarHotkey));
+        Assert.Equal(("MouseMiddle", "Ctrl+Shift+L", "Ctrl+Shift+G", "dark"), (st.Hotkey, st.LastInsertionHotkey, st.GrammarHotkey, st.ThemeId));
     }
 }

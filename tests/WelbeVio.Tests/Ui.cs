@@ -75,6 +75,23 @@ static class Ui
         return seen;
     }
 
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern nint XOpenDisplay(string? name);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XCloseDisplay(nint display);
+    [System.Runtime.InteropServices.DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(nint display, int screen, int x, int y, ulong delay);
+    [System.Runtime.InteropServices.DllImport("libXtst.so.6")] static extern int XTestFakeButtonEvent(nint display, uint button, bool press, ulong delay);
+
+    /// <summary>A real click of mouse button 1–3 on a control (its middle unless told), through the X server.</summary>
+    public static void Click(Control c, uint button, Point? point = null)
+    {
+        var at = c.PointToScreen(point ?? new Point(c.Width / 2, c.Height / 2));
+        var display = XOpenDisplay(null);
+        XTestFakeMotionEvent(display, -1, at.X, at.Y, 0);
+        XTestFakeButtonEvent(display, button, true, 0);
+        XTestFakeButtonEvent(display, button, false, 0);
+        XCloseDisplay(display);
+        for (int i = 0; i < 30; i++) { Thread.Sleep(10); Application.DoEvents(); }
+    }
+
     /// <summary>A private field of the window under test (its controls).</summary>
     public static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o)!;
