@@ -203,8 +203,13 @@ public static class DataTools
 
             // The current data is copied first, under the "before-restore" prefix, so the user can
             // undo the restore. Prune only matches the "auto" prefix, so these copies are never
-            // rotated away.
-            AutoBackup.Run(store, null, null, "before-restore");
+            // rotated away. Without that copy nothing is replaced.
+            if (AutoBackup.Run(store, null, null, "before-restore") == null)
+            {
+                MessageBox.Show(owner, Loc.T("Не вдалося створити копію. Подробиці — у журналі."),
+                    Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
             store.Data.Snippets.Clear(); store.Data.Snippets.AddRange(loaded.Snippets);
             store.Data.Folders.Clear(); store.Data.Folders.AddRange(loaded.Folders);
             store.Data.Trash.Clear(); store.Data.Trash.AddRange(loaded.Trash);
@@ -254,8 +259,14 @@ public static class DataTools
                 Title, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return false;
 
         // The JSON path replaces only snippets and folders. Trash, settings and attachment files
-        // stay as they are, as the confirmation text says.
-        AutoBackup.Run(store, null, null, "before-restore");
+        // stay as they are, as the confirmation text says. Without the safety copy nothing is
+        // replaced.
+        if (AutoBackup.Run(store, null, null, "before-restore") == null)
+        {
+            MessageBox.Show(owner, Loc.T("Не вдалося створити копію. Подробиці — у журналі."),
+                Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return false;
+        }
         store.Data.Snippets.Clear(); store.Data.Snippets.AddRange(loaded.Snippets);
         store.Data.Folders.Clear(); store.Data.Folders.AddRange(loaded.Folders);
         try { store.Save(); }
@@ -333,8 +344,8 @@ public static class AutoBackup
         catch (Exception ex)
         {
             Log.Write("Не вдалося створити резервну копію: " + ex.Message);
-            // Callers get null on any failure. RestoreZip and RestoreJson go on with the restore
-            // even if this safety copy could not be written.
+            // Callers get null on any failure. RestoreZip and RestoreJson then stop before they
+            // replace anything.
             return null;
         }
     }

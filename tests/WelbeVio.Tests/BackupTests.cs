@@ -31,6 +31,15 @@ public class BackupTests
             var keptFolder = store.Data.Settings.AutoBackupFolder;
 
             object?[] args = { null, store, zip, false };
+            // No safety copy can be written under a file: the data stays as it is.
+            var blocker = Path.Combine(TestEnv.NewDir(), "file");
+            File.WriteAllText(blocker, "");
+            store.Data.Settings.AutoBackupFolder = Path.Combine(blocker, "Backups");
+            Assert.Equal(2, Ui.Answering(DialogResult.Yes, () => Assert.False((bool)typeof(DataTools)
+                .GetMethod("RestoreZip", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!)).Count);
+            Assert.Empty(store.Data.Snippets);
+            store.Data.Settings.AutoBackupFolder = keptFolder;
+
             bool ok = false;
             Ui.Answering(DialogResult.Yes, () => ok = (bool)typeof(DataTools)
                 .GetMethod("RestoreZip", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!);
