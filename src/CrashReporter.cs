@@ -54,11 +54,11 @@ internal static class CrashReporter
                 File.WriteAllText(path, Build(ex, source, fatal), new System.Text.UTF8Encoding(true));
                 Prune();
             }
-            // If writing the report failed, path is still null, and the dialog falls back to
-            // showing the exception message.
+            // If writing the report fails, the catch sets path back to null, and the dialog falls
+            // back to showing the exception message.
             Log.Write($"ПОМИЛКА ({source}): {ex.GetType().Name}: {ex.Message}. Звіт: {path}");
         }
-        catch { }
+        catch { path = null; }
 
         if (showDialog)
             try

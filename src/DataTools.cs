@@ -494,6 +494,8 @@ public sealed class PickField : CardPanel
             // Editable fields take the text and leave SelectedIndex unchanged.
             menu.Items.Add(text, null, (_, _) => { if (_edit != null) _edit.Text = text; else SelectedIndex = idx; });
         }
+        // Disposed once closed, posted so that a clicked item's handler runs first.
+        menu.Closed += (_, _) => menu.BeginInvoke(new Action(menu.Dispose));
         menu.Show(this, new Point(0, Height));
     }
 }

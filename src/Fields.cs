@@ -80,6 +80,9 @@ public static class Fields
         // size.
         var HosthelpBubble = new ToolStripControlHost(bubble) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false, Size = bubble.Size };
         var StripbottonHelp = new ToolStripDropDown { AutoClose = true, BackColor = Theme.Card, Padding = Padding.Empty, DropShadowEnabled = true, Renderer = new ThemedMenuRenderer(), Items = { HosthelpBubble } };
+        // Once closed, the dropdown (with the bubble and its labels) and the title font are
+        // disposed, after the close has run its course.
+        StripbottonHelp.Closed += (_, _) => StripbottonHelp.BeginInvoke(new Action(() => { StripbottonHelp.Dispose(); titleFont.Dispose(); }));
         // Opens below the anchor and grows leftward from 6 pixels inside its right edge. AutoClose
         // shuts it on a click elsewhere.
         StripbottonHelp.Show(anchor, new Point(anchor.Width - 6, anchor.Height), ToolStripDropDownDirection.BelowLeft);

@@ -38,9 +38,10 @@ public sealed class FileDragForm : Form
         TopMost = true;
         DoubleBuffered = true;
         BackColor = Theme.Card;
-        // An icon that cannot be read is stored as null, and its row is drawn without one.
+        // An icon that cannot be read is stored as null, and its row is drawn without one. The
+        // extracted icon is disposed once its bitmap copy is made.
         foreach (var f in files)
-            try { _icons[f] = System.Drawing.Icon.ExtractAssociatedIcon(f)?.ToBitmap(); }
+            try { using var icon = System.Drawing.Icon.ExtractAssociatedIcon(f); _icons[f] = icon?.ToBitmap(); }
             catch { _icons[f] = null; }
         FitSize();
         var work = Screen.FromPoint(Cursor.Position).WorkingArea;

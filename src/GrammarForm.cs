@@ -183,6 +183,9 @@ public sealed class GrammarForm : SkinForm
             // when they are created.
             foreach (Control c in _cards.Controls) c.Width = CardWidth;
         };
+        // A card taken out of the list (rebuilt, rechecked or edited away) is disposed with its
+        // buttons and font.
+        _cards.ControlRemoved += (_, e) => e.Control.Dispose();
         // Рядок стану не ширший за вікно (довгі повідомлення помилок)
         layout.Resize += (_, _) =>
             _status.MaximumSize = new Size(Math.Max(200, layout.ClientSize.Width - 30), 0);
@@ -401,6 +404,7 @@ public sealed class GrammarForm : SkinForm
         fixes.Controls.Add(skip);
 
         card.Controls.AddRange([source, message, fixes]);
+        source.Disposed += (_, _) => source.Font.Dispose();
         card.Paint += (_, e) =>
         {
             using var band = new SolidBrush(KindColor(issue.Kind));

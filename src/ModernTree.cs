@@ -313,11 +313,12 @@ public sealed class ModernTree : TreeView
             var nameRect = new Rectangle(nameLeft, row.Top, Math.Max(0, right - nameLeft - 4), rh);
             // The name width is measured within nameRect so the group label starts after the
             // drawn, possibly truncated, name.
-            var sz = TextRenderer.MeasureText(snippet.Name, _nameFont, nameRect.Size, TextFormatFlags.NoPadding);
-            // Highlights are filled before the text so the name draws on top of the wash.
+            var sz = TextRenderer.MeasureText(snippet.Name, _nameFont, nameRect.Size, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
+            // Highlights are filled before the text so the name draws on top of the wash. NoPrefix
+            // draws an ampersand as itself, as DrawHighlights measures it.
             DrawHighlights(g, snippet.Name, _nameFont, nameRect, selected);
             TextRenderer.DrawText(g, snippet.Name, _nameFont, nameRect, textColor,
-                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
 
             if (flat && snippet.Group.Length > 0)
             {
@@ -356,7 +357,7 @@ public sealed class ModernTree : TreeView
         int Width(string s) => s.Length == 0 ? 0 : TextRenderer.MeasureText(g, s + "|", font, Size.Empty,
             TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width - bar;
         using var wash = new SolidBrush(selected ? Color.FromArgb(80, Theme.OnAccent) : Color.FromArgb(110, Theme.Accent));
-        var prev = g.Clip;
+        using var prev = g.Clip;
         g.SetClip(bounds, CombineMode.Intersect);   // can't spill over the abbreviation chip
         foreach (var (i, len) in ranges)
         {
@@ -367,7 +368,7 @@ public sealed class ModernTree : TreeView
             g.FillPath(wash, pill);
         }
         // The previous clip is restored so later drawing for this row is not limited to the name
-        // area.
+        // area; the setter copies it, so the copy the getter made is disposed on return.
         g.Clip = prev;
     }
 

@@ -672,6 +672,8 @@ public sealed class OptionsForm : SkinForm
                 menu.Items.Add(name, null, (_, _) => pick(name));
         }
         catch { /* список процессов недоступен */ }
+        // Disposed once closed, posted so that a clicked item's handler runs first.
+        menu.Closed += (_, _) => menu.BeginInvoke(new Action(menu.Dispose));
         menu.Show(anchor, new Point(0, anchor.Height));
     }
 

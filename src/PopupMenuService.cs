@@ -28,6 +28,8 @@ public sealed class PopupMenuService : IDisposable
     /// ShowAsync so the choice applies to the menu being built.
     /// </summary>
     private static bool _fullTooltips;
+    /// <summary>The font the last ApplyScale gave the menus; the next one replaces and disposes it.</summary>
+    private static WinFormsFont? _scaledFont;
 
     /// <summary>
     /// Invisible off-screen host that owns the foreground while the menu is open, so the menu gets
@@ -164,7 +166,7 @@ public sealed class PopupMenuService : IDisposable
         foreach (var dropDown in AllDropDowns(root))
         {
             // One font object is shared by every menu level; a new one is created on each scale
-            // change.
+            // change, and the one it replaces is disposed below.
             dropDown.Font = font;
             dropDown.ImageScalingSize = new WinFormsSize(icon, icon);
             // Only items tagged folder, doc or app get redrawn icons; other items keep their
@@ -178,6 +180,9 @@ public sealed class PopupMenuService : IDisposable
                     _ => item.Image
                 };
         }
+        // Only one menu is open at a time, so no open menu still uses the previous font.
+        _scaledFont?.Dispose();
+        _scaledFont = font;
     }
 
     /// <param name="flat">Плоский список без папок.</param>
