@@ -36,7 +36,7 @@ public static class Fields
         row.Controls.Add(new Label { Text = caption.ToUpperInvariant(), Dock = DockStyle.Fill, ForeColor = Theme.Dim, Font = new Font("Consolas", 8f, FontStyle.Bold) });
         if (help is not null)
         {
-            var HelpLabel = new Label
+            var helpLabel = new Label
             {
                 Text = "?",
                 Dock = DockStyle.Right,
@@ -46,10 +46,10 @@ public static class Fields
                 Cursor = Cursors.Hand,
                 Font = new Font("Consolas", 9f, FontStyle.Bold)
             };
-            HelpLabel.Click += (_, _) => ShowHelp(HelpLabel, caption, help);
+            helpLabel.Click += (_, _) => ShowHelp(helpLabel, caption, help);
             // Added after the Fill caption, so it docks to the right first and the caption fills
             // what is left, 22 pixels short.
-            row.Controls.Add(HelpLabel);
+            row.Controls.Add(helpLabel);
         }
         var panel = new Panel { Dock = DockStyle.Fill, Margin = margin, BackColor = Color.Transparent };
         field.Dock = DockStyle.Fill;
@@ -78,13 +78,13 @@ public static class Fields
         bubble.Controls.Add(new Label { Text = title, AutoSize = false, ForeColor = Theme.Accent, Font = titleFont, Bounds = new Rectangle(14, 14, 380, top) });
         // AutoSize is off and the size is copied from the bubble, so the host keeps the measured
         // size.
-        var HosthelpBubble = new ToolStripControlHost(bubble) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false, Size = bubble.Size };
-        var StripbottonHelp = new ToolStripDropDown { AutoClose = true, BackColor = Theme.Card, Padding = Padding.Empty, DropShadowEnabled = true, Renderer = new ThemedMenuRenderer(), Items = { HosthelpBubble } };
+        var host = new ToolStripControlHost(bubble) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false, Size = bubble.Size };
+        var dropDown = new ToolStripDropDown { AutoClose = true, BackColor = Theme.Card, Padding = Padding.Empty, DropShadowEnabled = true, Renderer = new ThemedMenuRenderer(), Items = { host } };
         // Once closed, the dropdown (with the bubble and its labels) and the title font are
         // disposed, after the close has run its course.
-        StripbottonHelp.Closed += (_, _) => StripbottonHelp.BeginInvoke(new Action(() => { StripbottonHelp.Dispose(); titleFont.Dispose(); }));
+        dropDown.Closed += (_, _) => dropDown.BeginInvoke(new Action(() => { dropDown.Dispose(); titleFont.Dispose(); }));
         // Opens below the anchor and grows leftward from 6 pixels inside its right edge. AutoClose
         // shuts it on a click elsewhere.
-        StripbottonHelp.Show(anchor, new Point(anchor.Width - 6, anchor.Height), ToolStripDropDownDirection.BelowLeft);
+        dropDown.Show(anchor, new Point(anchor.Width - 6, anchor.Height), ToolStripDropDownDirection.BelowLeft);
     }
 }
