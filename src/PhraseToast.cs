@@ -17,6 +17,7 @@ public sealed class PhraseToast : Form
     private const int Pad = 12;
     private const int W = 380;
     private const int SecondsToLive = 30;
+    private const int ButtonH = 30;
 
     /// <summary>
     /// Ticks once a second; each tick is one unit of the SecondsToLive countdown.
@@ -60,9 +61,8 @@ public sealed class PhraseToast : Form
         _quoteH = TextRenderer.MeasureText(_quote, Font, new(W - 24, 1000), TextFormatFlags.WordBreak).Height;
         // Narrower than the quote by 24 so the header text never runs under the close glyph.
         _headH = TextRenderer.MeasureText(_header, Font, new(W - 24 - 24, 1000), TextFormatFlags.WordBreak).Height;
-        // SecondsToLive also serves as the button height, so changing it resizes the buttons. With
-        // a 20 px header and 16 px quote: 12+20+6+16+12+30+12 = 108.
-        ClientSize = new(W, Pad + _headH + 6 + _quoteH + Pad + SecondsToLive + Pad);
+        // With a 20 px header and 16 px quote: 12+20+6+16+12+30+12 = 108.
+        ClientSize = new(W, Pad + _headH + 6 + _quoteH + Pad + ButtonH + Pad);
         var work = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 800);
         // Унизу справа.
         Location = new(work.Right - Width - 16, work.Bottom - Height - 16);
@@ -110,12 +110,12 @@ public sealed class PhraseToast : Form
 
     /// <summary>Кнопки «Створити шаблон» і «Не пропонувати» внизу зліва,
     /// хрестик закриття вгорі справа.</summary>
-    private Rectangle CreateRect => new(Pad, Height - Pad - SecondsToLive, 150, SecondsToLive);
-    private Rectangle IgnoreRect => new(170, Height - Pad - SecondsToLive, 140, SecondsToLive);
+    private Rectangle CreateRect => new(Pad, Height - Pad - ButtonH, 150, ButtonH);
+    private Rectangle IgnoreRect => new(170, Height - Pad - ButtonH, 140, ButtonH);
     /// <summary>
-    /// Its width equals SecondsToLive, so the close box is placed relative to that constant.
+    /// 24 px wide, 6 px in from the right edge as from the top.
     /// </summary>
-    private Rectangle CloseRect => new(Width - SecondsToLive, 6, 24, 22);
+    private Rectangle CloseRect => new(Width - 24 - 6, 6, 24, 22);
 
     private int HitTest(Point p) =>
         CreateRect.Contains(p) ? 0 : IgnoreRect.Contains(p) ? 1 : CloseRect.Contains(p) ? 2 : -1;
