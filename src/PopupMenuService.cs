@@ -1,8 +1,4 @@
 using System.Drawing.Drawing2D;
-using WinFormsColor = System.Drawing.Color;
-using WinFormsFont = System.Drawing.Font;
-using WinFormsRectangle = System.Drawing.Rectangle;
-using WinFormsSize = System.Drawing.Size;
 
 namespace WelbeVio;
 
@@ -22,14 +18,14 @@ public sealed class PopupMenuService : IDisposable
     /// Falls back to the default control font when the system reports no menu font; every menu and
     /// tooltip size is this base size times the clamped scale.
     /// </summary>
-    private static readonly WinFormsFont BaseFont = SystemFonts.MenuFont ?? Control.DefaultFont;
+    private static readonly Font BaseFont = SystemFonts.MenuFont ?? Control.DefaultFont;
     /// <summary>
     /// Static because the tooltip handlers and AddSnippets are static; set at the start of every
     /// ShowAsync so the choice applies to the menu being built.
     /// </summary>
     private static bool _fullTooltips;
     /// <summary>The font the last ApplyScale gave the menus; the next one replaces and disposes it.</summary>
-    private static WinFormsFont? _scaledFont;
+    private static Font? _scaledFont;
 
     /// <summary>
     /// Invisible off-screen host that owns the foreground while the menu is open, so the menu gets
@@ -40,8 +36,8 @@ public sealed class PopupMenuService : IDisposable
         FormBorderStyle = FormBorderStyle.None,
         ShowInTaskbar = false,
         StartPosition = FormStartPosition.Manual,
-        Location = new System.Drawing.Point(-32000, -32000),
-        Size = new WinFormsSize(1, 1),
+        Location = new Point(-32000, -32000),
+        Size = new Size(1, 1),
         Opacity = 0
     };
 
@@ -49,7 +45,7 @@ public sealed class PopupMenuService : IDisposable
 
     /// <summary>Безпечна позиція меню: біля покажчика (зі зсувом, щоб перше пункти не загороджували мишу)
     /// або біля курсора набору. Якщо програма не може визначити позицію курсора набору — лишається біля мишки.</summary>
-    private static System.Drawing.Point MenuLocation(ContextMenuStrip menu)
+    private static Point MenuLocation(ContextMenuStrip menu)
     {
         // Unknown placement values fall through to the pointer position.
         switch (Placement)
@@ -63,13 +59,13 @@ public sealed class PopupMenuService : IDisposable
                 var area = Screen.FromPoint(Cursor.Position).WorkingArea;
                 // Measures the menu before it is shown so it is centred on the working area of the
                 // screen under the pointer.
-                var size = menu.GetPreferredSize(WinFormsSize.Empty);
-                return new System.Drawing.Point(area.Left + (area.Width - size.Width) / 2,
-                                                area.Top + (area.Height - size.Height) / 2);
+                var size = menu.GetPreferredSize(Size.Empty);
+                return new Point(area.Left + (area.Width - size.Width) / 2,
+                                 area.Top + (area.Height - size.Height) / 2);
         }
         // Offset of 6 px right and up; the menu opens above-right from here, so it stays clear of
         // the pointer.
-        return new System.Drawing.Point(Cursor.Position.X + 6, Cursor.Position.Y - 6);
+        return new Point(Cursor.Position.X + 6, Cursor.Position.Y - 6);
     }
 
     /// <summary>Shows the menu from a hidden host window; a watcher closes it when another window takes the foreground.</summary>
@@ -159,7 +155,7 @@ public sealed class PopupMenuService : IDisposable
         // drift past the limits.
         double scale = Math.Clamp(Scale, 0.7, 2.5);
         Scale = scale;
-        var font = new System.Drawing.Font(BaseFont.FontFamily, (float)(BaseFont.Size * scale));
+        var font = new Font(BaseFont.FontFamily, (float)(BaseFont.Size * scale));
         // Icons follow the scale with a 12 px floor, e.g. scale 1.5 gives 24 px and 0.7 gives 12
         // px rather than 11.
         int icon = Math.Max(12, (int)Math.Round(16 * scale));               // фабричні іконки перемальовуємо по розміру
@@ -168,7 +164,7 @@ public sealed class PopupMenuService : IDisposable
             // One font object is shared by every menu level; a new one is created on each scale
             // change, and the one it replaces is disposed below.
             dropDown.Font = font;
-            dropDown.ImageScalingSize = new WinFormsSize(icon, icon);
+            dropDown.ImageScalingSize = new Size(icon, icon);
             // Only items tagged folder, doc or app get redrawn icons; other items keep their
             // image.
             foreach (var item in dropDown.Items.OfType<ToolStripMenuItem>())
@@ -189,7 +185,7 @@ public sealed class PopupMenuService : IDisposable
     private static ContextMenuStrip Build(IReadOnlyList<Snippet> snippets, string? group, bool flat,
                                           Action<Snippet> pick, Action openManager)
     {
-        var menu = new ContextMenuStrip { ImageScalingSize = new WinFormsSize(16, 16), ShowItemToolTips = false };
+        var menu = new ContextMenuStrip { ImageScalingSize = new Size(16, 16), ShowItemToolTips = false };
         Theme.StyleMenu(menu);
         // An empty or unknown group starts the tree at the root path.
         if (flat) AddSnippets(menu.Items, snippets, pick);
@@ -320,15 +316,13 @@ public sealed class PopupMenuService : IDisposable
                 item.MouseLeave += (_, _) => HideTip();
             }
 
-            // Each click handler keeps its own snippet.
-            var captured = snippet;
-            item.Click += (_, _) => pick(captured);
+            item.Click += (_, _) => pick(snippet);
             items.Add(item);
         }
     }
 
     // --- Шрифт підказок: базовий × масштаб меню (Ctrl+колесо поряд — і підказка росте)
-    private static WinFormsFont TipFont() => new(BaseFont.FontFamily, (float)(BaseFont.Size * Math.Clamp(Scale, 0.7, 2.5)));
+    private static Font TipFont() => new(BaseFont.FontFamily, (float)(BaseFont.Size * Math.Clamp(Scale, 0.7, 2.5)));
 
     private static System.Windows.Forms.ToolTip EnsureTip()
     {
@@ -351,16 +345,16 @@ public sealed class PopupMenuService : IDisposable
             // 10 px side and 8 px top and bottom padding, matching the +20 and +16 added in
             // MeasureTip.
             TextRenderer.DrawText(e.Graphics, _tipText, f,
-                new WinFormsRectangle(10, 8, e.Bounds.Width - 20, e.Bounds.Height - 16), Theme.TextColor,
+                new Rectangle(10, 8, e.Bounds.Width - 20, e.Bounds.Height - 16), Theme.TextColor,
                 TextFormatFlags.Left | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
         };
         return _tt;
     }
 
-    private static WinFormsSize MeasureTip(string text, WinFormsFont f, int textWidth)
+    private static Size MeasureTip(string text, Font f, int textWidth)
     {
-        var s = TextRenderer.MeasureText(text, f, new WinFormsSize(textWidth, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-        return new WinFormsSize(s.Width + 20, s.Height + 16);
+        var s = TextRenderer.MeasureText(text, f, new Size(textWidth, 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+        return new Size(s.Width + 20, s.Height + 16);
     }
 
     private static void ShowTip(ToolStripMenuItem item, string text)
