@@ -383,9 +383,8 @@ public sealed class GrammarForm : SkinForm
             Margin = Padding.Empty,
         };
         // No more than four suggestions become buttons.
-        foreach (var repRaw in issue.Replacements.Take(4))
+        foreach (var rep in issue.Replacements.Take(4))
         {
-            var rep = repRaw;
             var fix = new Button
             {
                 Text = rep.Length == 0 ? Loc.T("(видалити)") : rep.Replace("&", "&&"), // інакше & стає підкресленням клавіші
