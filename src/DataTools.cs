@@ -179,7 +179,7 @@ public static class DataTools
             try
             {
                 BackupPackage.ExtractTo(path, tmp);
-                loaded = BackupPackage.ReadData(tmp).Item1;
+                loaded = BackupPackage.ReadData(tmp).Full;
             }
             catch (Exception ex)
             {
