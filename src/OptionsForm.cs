@@ -513,30 +513,30 @@ public sealed class OptionsForm : SkinForm
         // щоб не вводити назви сервісов вручную: берём из списка запущенных программ
         var runAllow = Btn(Loc.T("Запущені програми ▾"), () => { });
         runAllow.Click += (_, _) => ShowRunningApps(runAllow, n => _allowProc.Text = n);
-        var p1 = Row(_allowProc, _allowTitle);
-        var p2 = Row(Btn(Loc.T("Додати"), AddAllowed, 0), runAllow, detect);
-        var p3 = Row(Btn(Loc.T("Видалити"), () =>
+        var rowAllowFields = Row(_allowProc, _allowTitle);
+        var rowAllowAdd = Row(Btn(Loc.T("Додати"), AddAllowed, 0), runAllow, detect);
+        var rowAllowRemove = Row(Btn(Loc.T("Видалити"), () =>
         {
             if (_allowed.SelectedIndex >= 0) _allowed.Items.RemoveAt(_allowed.SelectedIndex);
         }));
-        p.Controls.AddRange(new Control[] { allowHint, allowText, _allowed, p1, p2, p3 });
+        p.Controls.AddRange(new Control[] { allowHint, allowText, _allowed, rowAllowFields, rowAllowAdd, rowAllowRemove });
         _allowControls.AddRange(new Control[] { allowHint, allowText, _allowed, _allowProc, _allowTitle, runAllow, detect });
         // The rows' own buttons (Add, Remove) are collected too, so UpdateScope enables or
         // disables everything in the allowed-apps block as one group.
-        _allowControls.AddRange(p2.Controls.Cast<Control>());
-        _allowControls.AddRange(p3.Controls.Cast<Control>());
+        _allowControls.AddRange(rowAllowAdd.Controls.Cast<Control>());
+        _allowControls.AddRange(rowAllowRemove.Controls.Cast<Control>());
 
         var exclHint = Sub(Loc.T("Програми-винятки"));
         var exclText = Hint(Loc.T("У цих програмах скорочення не розкриваються (гарячі клавіші та швидкий вибір — залежно від галочки вище). Вкажіть назву процесу, наприклад KeePass або WindowsTerminal, або виберіть із запущених програм."));
         StyleList(_excluded);
         var running = Btn(Loc.T("Запущені програми ▾"), () => { });
         running.Click += (_, _) => ShowRunningApps(running, AddExcluded);
-        var q1 = Row(_exclInput, Btn(Loc.T("Додати"), () => AddExcluded(_exclInput.Text)), running);
-        var q2 = Row(Btn(Loc.T("Видалити"), RemoveExcluded));
-        p.Controls.AddRange(new Control[] { exclHint, exclText, _excluded, q1, q2 });
+        var rowExclAdd = Row(_exclInput, Btn(Loc.T("Додати"), () => AddExcluded(_exclInput.Text)), running);
+        var rowExclRemove = Row(Btn(Loc.T("Видалити"), RemoveExcluded));
+        p.Controls.AddRange(new Control[] { exclHint, exclText, _excluded, rowExclAdd, rowExclRemove });
         _exclControls.AddRange(new Control[] { exclHint, exclText, _excluded, _exclInput, running });
-        _exclControls.AddRange(q1.Controls.Cast<Control>());
-        _exclControls.AddRange(q2.Controls.Cast<Control>());
+        _exclControls.AddRange(rowExclAdd.Controls.Cast<Control>());
+        _exclControls.AddRange(rowExclRemove.Controls.Cast<Control>());
         // Enter is an input key of this box, so it reaches KeyDown and not the form's
         // AcceptButton, which would otherwise run Save().
         _exclInput.PreviewKeyDown += (_, e) => e.IsInputKey |= e.KeyCode == Keys.Enter;
@@ -771,7 +771,7 @@ public sealed class OptionsForm : SkinForm
         _language.Items.AddRange(new object[] { "Українська", "Русский", "English" });
         // Index order must match the items added just above and the mapping back to "ru"/"en"/"uk"
         // in Save(); any other language selects Ukrainian.
-        _language.SelectedIndex = Loc.IsRussian ? 1 : Loc.Lang == "en" ? 2 : 0;
+        _language.SelectedIndex = Loc.IsRussian ? 1 : Loc.IsEnglish ? 2 : 0;
         _checkUpdates.Checked = settings.CheckUpdates;
         _autoBackup.Checked = settings.AutoBackupEnabled;
         _bkDays.Value = Math.Clamp(settings.AutoBackupEveryDays, 1, 365);
@@ -791,7 +791,7 @@ public sealed class OptionsForm : SkinForm
         _grammarLang.SelectedIndex = gi < 0 ? 0 : gi;
         _engLt.Checked = settings.GrammarEngine != "AI";
         _engAi.Checked = settings.GrammarEngine == "AI";
-        foreach (var (id, name, _, _) in GrammarAi.Providers) _aiProvider.Items.Add(name);
+        foreach (var (_, name, _, _) in GrammarAi.Providers) _aiProvider.Items.Add(name);
         foreach (var (id, _, _, _) in GrammarAi.Providers) _aiKeys[id] = GrammarAi.GetKey(settings, id);
         // An unknown or empty saved provider gives -1 from FindIndex, and Math.Max turns it into
         // the first provider.
